@@ -127,4 +127,15 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.AlteraQuartusSpiMaster
             this.SlaveSelectReg.Value = 0;
         }
     }
+
+    // Field indexes of the registers above.
+    public enum SpiReceiveDataBF { ReceiveData }
+
+    public enum SpiTransmitDataBF { TransmitData }
+
+    public enum SpiStatusBF { Error, ReceiverOverrunError, ReceiverReady, TransmitterOverrunError, TransmitterReady, TransmitterShiftRegisterEmpty }
+
+    public enum SpiControlBF { InterruptEnable, IntrOnReceiverOverrunError, IntrOnReceiverReady, IntrOnTransmitterOverrunError, IntrOnTransmitterReady, SlaveSelect, SpiControlUNUSED }
+
+    public enum SpiSlaveSelectBF { SpiSlaveSelect }
 }

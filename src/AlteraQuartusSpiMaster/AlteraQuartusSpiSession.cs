@@ -5,6 +5,7 @@ using Keysight.ModularInstruments.Core.Register;
 using Keysight.ModularInstruments.Core.Spi;
 using Keysight.ModularInstruments.Core.Utility;
 using Keysight.ModularInstruments.Core.Utility.Log;
+using Timer = Keysight.ModularInstruments.Core.Utility.Timer;
 
 namespace Keysight.ModularInstruments.Core.Breckenridge.AlteraQuartusSpiMaster
 {

@@ -174,4 +174,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.CoreSpiMaster
             SlaveSelect.Value = 0;
         }
     }
+
+    // Field indexes of the control/status register.
+    public enum CoreSpiMasterControlStatusBF { CharacterLength, ReservedB7, GoBusy, ReceiveNegative, TransmitNegative, LsbFirst, InterruptEnable, AutomaticSlaveSelect }
 }

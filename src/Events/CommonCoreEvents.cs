@@ -59,6 +59,41 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Events
         protected AbstractCoreEvents mCarrierCascade;
 
         /// <summary>
+        /// Module events on the common registers: EventStatus_Breckenridge (0x464) holds the
+        /// events, EventStatus_Breckenridge_Enable (0x468) is the interrupt mask that is read and
+        /// written to enable, EventStatus_Breckenridge_DriverClr (0x474) disables and
+        /// EventStatus_Breckenridge_Clear (0x470) clears events. The carrier errors are the same
+        /// family at ErrorStatus (0x47C), ErrorEnable (0x480), ErrorStatusDriverClear (0x48C) and
+        /// ErrorStatusClear (0x488).
+        /// </summary>
+        public CommonCoreEvents(CommonReg commonReg)
+            : this(commonReg.GetRegCommon(eCommonReg.EventStatus_Breckenridge), commonReg.GetRegCommon(eCommonReg.EventStatus_Breckenridge_Clear),
+                   commonReg.GetRegCommon(eCommonReg.EventStatus_Breckenridge_Enable), commonReg.GetRegCommon(eCommonReg.EventStatus_Breckenridge_DriverClr))
+        {
+            mCarrierErrors = new CommonCoreEvents(commonReg.GetRegCommon(eCommonReg.ErrorStatus), commonReg.GetRegCommon(eCommonReg.ErrorStatusClear),
+                commonReg.GetRegCommon(eCommonReg.ErrorEnable), commonReg.GetRegCommon(eCommonReg.ErrorStatusDriverClear));
+            BuildEventNames();
+        }
+
+        /// <summary>
+        /// Only the bits that the mask register has fields for may be enabled; all bits when it
+        /// has none.
+        /// </summary>
+        private CommonCoreEvents(IRegister events, IRegister eventsClear, IRegister interruptMask, IRegister interruptMaskClear)
+        {
+            mEvents = events;
+            mEventsClear = eventsClear;
+            mInterruptMask = interruptMask;
+            mInterruptMaskSet = interruptMask;
+            mInterruptMaskClear = interruptMaskClear;
+            mEnableOverrideMask = (interruptMask.NumBitFields == 0) ? -1 : 0;
+            foreach (IBitField field in interruptMask.Fields)
+            {
+                mEnableOverrideMask |= (field == null) ? 0 : (int)field.Mask;
+            }
+        }
+
+        /// <summary>
         /// Specify the fully qualified system Bitfield type to use for the Bitfield property.
         /// </summary>
         public override System.Type BitfieldType

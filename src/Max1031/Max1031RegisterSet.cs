@@ -134,4 +134,20 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Max1031
             BipolarMode.Value = 0;
         }
     }
+
+    // Field indexes of the registers above.
+    public enum ConversionBF { Temperature, ScanMode, ChannelSelect, ConversionRegisterSelect }
+
+    public enum SetupBF { ClockModeSelect, ReferenceModeConfiguration, UnipolarBipolarWriteControl, SetupRegisterSelect }
+
+    public enum AveragingBF { SingleChannelScanCount, NumberOfAverages, AveragingEnable, AveragingRegisterSelect }
+
+    public enum ResetBF { Reset, ResetRegisterSelect }
+
+    public enum UnipolarModeBF { }
+
+    public enum BipolarModeBF { }
+
+    // Written raw into the 2-bit SingleChannelScanCount field: 4, 8, 12 or 16 conversions.
+    public enum SingleChannelAveragingCount { Average4, Average8, Average12, Average16 }
 }

@@ -20,8 +20,15 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
         PLDADma1Cntrl5,
         PLDADma1Cntrl15,
         PLDADmaSelect,
+        LedControl,
         NumRegs
     };
+
+    /// <summary>Field indexes of the common board info register.</summary>
+    public enum CommonBoardInfoBF
+    {
+        ReloadFwImg,
+    }
     public class CommonCarrierRegDefs
     {
         /// <summary>

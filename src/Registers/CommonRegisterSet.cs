@@ -525,13 +525,13 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Registers {
                 // an index, so the enum values must run 0..n-1 without gaps.
                 IRegister[] commonCarrierRegisters = new IRegister[Enum.GetNames(typeof(CommonCarrReg)).Length];
                 commonCarrierRegisters[(int)CommonCarrReg.FpgaReconfig] = Registers[(int)eCommonReg.FpgaReconfig];
-                commonCarrierRegisters[(int)CommonCarrReg.PldaDMA1Cntrl4] = Registers[(int)eCommonReg.PldaDMA1Cntrl4];
-                commonCarrierRegisters[(int)CommonCarrReg.PldaDMA1Cntrl6] = Registers[(int)eCommonReg.PldaDMA1Cntrl6];
-                commonCarrierRegisters[(int)CommonCarrReg.PldaDMA1Cntrl2] = Registers[(int)eCommonReg.PldaDMA1Cntrl2];
-                commonCarrierRegisters[(int)CommonCarrReg.PldaDMA1Cntrl1] = Registers[(int)eCommonReg.PldaDMA1Cntrl1];
-                commonCarrierRegisters[(int)CommonCarrReg.PldaDMA1Temp] = Registers[(int)eCommonReg.PldaDMA1Temp];
-                commonCarrierRegisters[(int)CommonCarrReg.PldaDMA1Cntrl5] = Registers[(int)eCommonReg.PldaDMA1Cntrl5];
-                commonCarrierRegisters[(int)CommonCarrReg.PldaDMA1Cntrl3] = Registers[(int)eCommonReg.PldaDMA1Cntrl3];
+                commonCarrierRegisters[(int)CommonCarrReg.PLDADma1Cntrl4] = Registers[(int)eCommonReg.PldaDMA1Cntrl4];
+                commonCarrierRegisters[(int)CommonCarrReg.PLDADma1Cntrl15] = Registers[(int)eCommonReg.PldaDMA1Cntrl6];
+                commonCarrierRegisters[(int)CommonCarrReg.PLDADma1Cntrl2] = Registers[(int)eCommonReg.PldaDMA1Cntrl2];
+                commonCarrierRegisters[(int)CommonCarrReg.PLDADma1Cntrl1] = Registers[(int)eCommonReg.PldaDMA1Cntrl1];
+                commonCarrierRegisters[(int)CommonCarrReg.PLDADma1Cntrl0] = Registers[(int)eCommonReg.PldaDMA1Temp];
+                commonCarrierRegisters[(int)CommonCarrReg.PLDADma1Cntrl5] = Registers[(int)eCommonReg.PldaDMA1Cntrl5];
+                commonCarrierRegisters[(int)CommonCarrReg.PLDADma1Cntrl3] = Registers[(int)eCommonReg.PldaDMA1Cntrl3];
                 commonCarrierRegisters[(int)CommonCarrReg.PwrCntrl] = Registers[(int)eCommonReg.PwrCntrl];
                 commonCarrierRegisters[(int)CommonCarrReg.PwrCntrlBreck] = Registers[(int)eCommonReg.PwrCntrlBreck];
                 commonCarrierRegisters[(int) CommonCarrReg.LedControl] = Registers[(int) eCommonReg.LedControl];

@@ -1,0 +1,30 @@
+using System.Collections.Generic;
+using Keysight.ModularInstruments.Common.IO;
+using Keysight.ModularInstruments.Core.Breckenridge.Module.M9xxxx;
+using Keysight.ModularInstruments.Core.Breckenridge.Registers;
+using Keysight.ModularInstruments.Core.Module;
+using Keysight.ModularInstruments.Core.Register;
+
+namespace Breckenridge.Tests
+{
+    /// <summary>Opens an M9xxxxModule on simulated hardware as its host does.</summary>
+    internal static class TestModule
+    {
+        public const int Bar0SizeAttribute = 0x3FFF0231;
+
+        public static MockSession Session(int bar0Size = 0x10000, int versionSlot = 0x02100305)
+        {
+            var session = new MockSession();
+            session.SetSessionAttribute(Bar0SizeAttribute, bar0Size);
+            session[CommonRegisterSet.VERSION_SLOT] = versionSlot;
+            return session;
+        }
+
+        public static M9xxxxModule Create(MockSession session = null, Dictionary<string, string> options = null)
+        {
+            session = session ?? Session();
+            return new M9xxxxModule(new CoreApiSession(), "PXI0::5-0.0::INSTR", (int)ModuleNameDeviceID.M9xxxx, session,
+                new SessionRegDriver(session), options ?? new Dictionary<string, string>());
+        }
+    }
+}

@@ -19,7 +19,7 @@ public static class Program
         session[CommonRegisterSet.VERSION_SLOT] = 0x02100305;
 
         using (var module = new M9xxxxModule(new CoreApiSession(), "PXI0::5-0.0::INSTR", (int)ModuleNameDeviceID.M9xxxx,
-            session, new SessionRegDriver(session), new Dictionary<string, string>()))
+            session, new SessionRegDriver(session), new Dictionary<string, string> { { "Simulate", "1" } }))
         {
             module.Initialize();
             Console.WriteLine("About: {0}", module.About(true));

@@ -2,7 +2,8 @@
 // Core.Flash, Core.Fpga, Core.FileSystem): boards with their flash and FPGAs, flash as bytes by
 // block and offset (erased = 0xFF), nonvolatile files at their table's block, offset and size,
 // bit files written into flash from their start block, and a folder-backed file system.
-// Choices: the flash stand-ins keep bytes in memory instead of driving the flash registers;
+// Choices: the flash stand-ins keep their bytes in the simulated module (MockSession, keyed by the
+// flash buffer's offset) instead of driving the flash registers;
 // extended addresses do not move data; a file string ends at its first 0x00 or 0xFF byte;
 // NonvolatileFileId, NonvolatileFileIdentifier and FlashNvFileIndex give one file the same number
 // (ModelNumberBackup is 9, the model-number file src reads); the Breckenridge bit file is
@@ -17,6 +18,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using Keysight.ModularInstruments.Common.IO;
 using Keysight.ModularInstruments.Core.Board;
 using Keysight.ModularInstruments.Core.Flash;
 using Keysight.ModularInstruments.Core.Fpga;
@@ -170,7 +172,7 @@ namespace Keysight.ModularInstruments.Core.Flash
     /// <summary>Flash as bytes: Block1Count blocks of Block1Size, then Block2Count of Block2Size.</summary>
     public abstract class AbstractFlash
     {
-        private readonly Dictionary<long, byte[]> mBlocks = new Dictionary<long, byte[]>();
+        private Dictionary<long, byte[]> mPages;
 
         protected AbstractFlash(uint block1Size, int block1Count, uint block2Size, int block2Count)
         {
@@ -187,6 +189,23 @@ namespace Keysight.ModularInstruments.Core.Flash
         public double BusyLatencyDelay { get; set; }
         public IBitField ExtendedAddress { get; set; }
         public long SizeInBytes { get { return Block1Size * (long)Block1Count + Block2Size * (long)Block2Count; } }
+
+        /// <summary>The buffer through which the flash is reached; it names the device that keeps the bytes.</summary>
+        protected abstract Buffer32 DeviceBuffer { get; }
+
+        /// <summary>64 KiB pages of the flash device, kept by the simulated module (or here when there is none).</summary>
+        private Dictionary<long, byte[]> Pages
+        {
+            get
+            {
+                if (mPages == null)
+                {
+                    var session = DeviceBuffer?.Driver.Session(AddressSpace.BAR0) as MockSession;
+                    mPages = session != null ? session.FlashPages(DeviceBuffer.Offset) : new Dictionary<long, byte[]>();
+                }
+                return mPages;
+            }
+        }
 
         public long BlockAddress(uint block)
         {
@@ -205,12 +224,13 @@ namespace Keysight.ModularInstruments.Core.Flash
         {
             Check(address, count);
             var data = new byte[count];
-            lock (mBlocks)
+            var pages = Pages;
+            lock (pages)
             {
                 for (int i = 0; i < count; i++)
                 {
                     long page = (address + i) >> 16;
-                    data[i] = mBlocks.TryGetValue(page, out var bytes) ? bytes[(address + i) & 0xFFFF] : (byte)0xFF;
+                    data[i] = pages.TryGetValue(page, out var bytes) ? bytes[(address + i) & 0xFFFF] : (byte)0xFF;
                 }
             }
             return data;
@@ -219,15 +239,16 @@ namespace Keysight.ModularInstruments.Core.Flash
         public void Write(long address, byte[] data, int start, int count)
         {
             Check(address, count);
-            lock (mBlocks)
+            var pages = Pages;
+            lock (pages)
             {
                 for (int i = 0; i < count; i++)
                 {
                     long page = (address + i) >> 16;
-                    if (!mBlocks.TryGetValue(page, out var bytes))
+                    if (!pages.TryGetValue(page, out var bytes))
                     {
                         bytes = Enumerable.Repeat((byte)0xFF, 0x10000).ToArray();
-                        mBlocks[page] = bytes;
+                        pages[page] = bytes;
                     }
                     bytes[(address + i) & 0xFFFF] = data[start + i];
                 }
@@ -252,6 +273,8 @@ namespace Keysight.ModularInstruments.Core.Flash
             FlashBuffer = flashBuffer;
             FlashReadDmaBuffer = flashReadDmaBuffer;
         }
+
+        protected override Buffer32 DeviceBuffer { get { return FlashBuffer; } }
 
         public IBitField BusyBit { get; set; }
         public IBitField ErrorBit { get; set; }
@@ -281,10 +304,15 @@ namespace Keysight.ModularInstruments.Core.Flash
 
     public class AtmelFlash : AbstractFlash
     {
+        private readonly Buffer32 mFlashBuffer;
+
         public AtmelFlash(Buffer32 flashBuffer, IBitField errorBit, IBitField busyBit, Reg32T<CommonPluginFlashCmdBF> flashCmdReg, Reg32 flashLockReg)
             : base(0x10000, 64, 0x10000, 8)
         {
+            mFlashBuffer = flashBuffer;
         }
+
+        protected override Buffer32 DeviceBuffer { get { return mFlashBuffer; } }
     }
 
     /// <summary>Reads bytes from numBlocks blocks starting at startBlock.</summary>

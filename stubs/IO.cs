@@ -1,6 +1,6 @@
 // Stand-in for the instrument framework's VISA session layer (Common.IO) and for the module
-// hardware: MockSession holds the module's BAR0 register space as memory, plus the session
-// attributes that the caller sets. It is the only "hardware" in this build.
+// hardware: MockSession holds the module's BAR0 register space as memory, the bytes of the
+// module's flash devices, and the session attributes that the caller sets. It is the only "hardware" in this build.
 // Choices: FeatureNIVisaAttribute.Chassis is an attribute id like the BAR0-size id src uses.
 using System;
 using System.Collections.Generic;
@@ -36,6 +36,7 @@ namespace Keysight.ModularInstruments.Common.IO
     {
         private readonly Dictionary<int, int> mBar0 = new Dictionary<int, int>();
         private readonly Dictionary<int, int> mAttributes = new Dictionary<int, int>();
+        private readonly Dictionary<int, Dictionary<long, byte[]>> mFlashes = new Dictionary<int, Dictionary<long, byte[]>>();
 
         public WriteNotifyDelegate WriteNotify { get; set; }
 
@@ -56,6 +57,20 @@ namespace Keysight.ModularInstruments.Common.IO
         {
             this[offset] = value;
             WriteNotify?.Invoke(offset, value);
+        }
+
+        /// <summary>The pages of a flash device on the module, identified by its buffer's BAR0 offset.</summary>
+        public Dictionary<long, byte[]> FlashPages(int flashId)
+        {
+            lock (mFlashes)
+            {
+                if (!mFlashes.TryGetValue(flashId, out var pages))
+                {
+                    pages = new Dictionary<long, byte[]>();
+                    mFlashes[flashId] = pages;
+                }
+                return pages;
+            }
         }
 
         public void SetSessionAttribute(int attribute, int value)

@@ -477,15 +477,14 @@ namespace Keysight.ModularInstruments.Core.Register
     /// <summary>A block of 32-bit words in BAR0.</summary>
     public class Buffer32
     {
-        private readonly IRegDriver mDriver;
-
         public Buffer32(IRegDriver driver, int offset, int sizeInBytes)
         {
-            mDriver = driver;
+            Driver = driver;
             Offset = offset;
             SizeInBytes = sizeInBytes;
         }
 
+        public IRegDriver Driver { get; private set; }
         public int Offset { get; private set; }
         public int SizeInBytes { get; private set; }
 
@@ -494,7 +493,7 @@ namespace Keysight.ModularInstruments.Core.Register
             var words = new int[count];
             for (int i = 0; i < count; i++)
             {
-                words[i] = mDriver.RegRead(Offset + 4 * i);
+                words[i] = Driver.RegRead(Offset + 4 * i);
             }
             return words;
         }

@@ -7,7 +7,8 @@ using Keysight.ModularInstruments.Core.Register;
 
 namespace Breckenridge.Tests
 {
-    /// <summary>Opens an M9xxxxModule on simulated hardware as its host does.</summary>
+    /// <summary>Opens an M9xxxxModule on simulated hardware as its host does (simulated unless the
+    /// options say otherwise: a real carrier waits 3 s for its supplies).</summary>
     internal static class TestModule
     {
         public const int Bar0SizeAttribute = 0x3FFF0231;
@@ -24,7 +25,7 @@ namespace Breckenridge.Tests
         {
             session = session ?? Session();
             return new M9xxxxModule(new CoreApiSession(), "PXI0::5-0.0::INSTR", (int)ModuleNameDeviceID.M9xxxx, session,
-                new SessionRegDriver(session), options ?? new Dictionary<string, string>());
+                new SessionRegDriver(session), options ?? new Dictionary<string, string> { { "Simulate", "1" } });
         }
     }
 }

@@ -4,7 +4,10 @@
 // when the hardware raises one of their bits under the interrupt mask, then clears it.
 // Choices: CommonEventBits are the masks of CommonCoreEvents.GetEventMask (Trig4 is bit 20, the
 // map's unnamed event field 14); AddHandler(Enum) uses the enum's value as the mask; the poller
-// runs every millisecond while any handler is subscribed.
+// runs every millisecond while any handler is subscribed and calls handlers under the lock that
+// RemoveHandler takes; an event left without handlers is disabled; DisableAllEvents clears the
+// whole mask and keeps the subscriptions for EnableSubscribedEvents; WaitForIdle waits for a poll
+// in progress to finish.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -199,6 +202,10 @@ namespace Keysight.ModularInstruments.Core.Events
             AddHandler(Convert.ToInt32(eventId), handler, enable);
         }
 
+        /// <summary>
+        /// Waits for handlers being called to return; once it returns, the handler is not called
+        /// again. An event left without handlers is disabled, and the poller stops with the last one.
+        /// </summary>
         public void RemoveHandler(int eventMask, EventHandler handler)
         {
             lock (mConfigurations)
@@ -209,6 +216,10 @@ namespace Keysight.ModularInstruments.Core.Events
                 {
                     DisableEvent(eventMask);
                 }
+                if (mConfigurations.Values.All(c => c.Handlers == null))
+                {
+                    StopPoller();
+                }
             }
         }
 
@@ -217,6 +228,7 @@ namespace Keysight.ModularInstruments.Core.Events
             RemoveHandler(Convert.ToInt32(eventId), handler);
         }
 
+        /// <summary>Called from inside a handler: the poller's lock is already held by this thread.</summary>
         public void RemoveHandlerFromLockedConfiguration(int eventMask, EventHandler handler)
         {
             RemoveHandler(eventMask, handler);
@@ -245,29 +257,31 @@ namespace Keysight.ModularInstruments.Core.Events
             }
         }
 
-        /// <summary>Calls the handlers of every subscribed event raised under the mask, then clears it.</summary>
+        /// <summary>
+        /// Calls the handlers of every subscribed event raised under the mask, after clearing the
+        /// raised bits. Handlers run under the configurations' lock, so RemoveHandler waits for them.
+        /// </summary>
         private void Poll(object state)
         {
-            if (!Monitor.TryEnter(mIdle))
+            if (!Monitor.TryEnter(mConfigurations))
             {
                 return;
             }
             try
             {
                 mIdle.Reset();
-                List<CoreEventConfiguration> subscribed;
-                lock (mConfigurations)
-                {
-                    subscribed = mConfigurations.Values.Where(c => c.Handlers != null).ToList();
-                }
-                if (subscribed.Count == 0)
+                if (mPoller == null)
                 {
                     return;
                 }
                 int raised = Events & EventMask;
-                foreach (var configuration in subscribed.Where(c => (c.EventMask & raised) != 0))
+                if (raised == 0)
                 {
-                    ClearEvent(configuration.EventMask);
+                    return;
+                }
+                foreach (var configuration in mConfigurations.Values.Where(c => c.Handlers != null && (c.EventMask & raised) != 0).ToList())
+                {
+                    ClearEvent(configuration.EventMask & raised);
                     configuration.Handlers?.Invoke(configuration, EventArgs.Empty);
                 }
             }
@@ -278,16 +292,21 @@ namespace Keysight.ModularInstruments.Core.Events
             finally
             {
                 mIdle.Set();
-                Monitor.Exit(mIdle);
+                Monitor.Exit(mConfigurations);
             }
+        }
+
+        private void StopPoller()
+        {
+            mPoller?.Dispose();
+            mPoller = null;
         }
 
         public void Dispose()
         {
             lock (mConfigurations)
             {
-                mPoller?.Dispose();
-                mPoller = null;
+                StopPoller();
             }
         }
     }

@@ -2,7 +2,8 @@
 // reacts to driver writes into a MockSession's BAR0 where a job needs the hardware to answer.
 // Here: the event registers of src's CommonRegisterSet. A write to an enable register sets mask
 // bits, a write to its driver-clear register clears them, and a write to a clear register clears
-// raised event bits (for the events at 0x464..0x474 and the errors at 0x47C..0x48C).
+// raised event bits (for the events at 0x464..0x474 and the errors at 0x47C..0x48C); RaiseEvent
+// and those writes take one lock, so a bit raised while the driver clears another is kept.
 // The SPI and ABus devices live in further parts of this partial class.
 using Keysight.ModularInstruments.Common.IO;
 
@@ -14,6 +15,7 @@ namespace Keysight.ModularInstruments.Core.Module
         private const int ErrorStatus = 0x47C, ErrorEnable = 0x480, ErrorClear = 0x488, ErrorMaskClear = 0x48C;
 
         protected readonly MockSession mSession;
+        private readonly object mEventLock = new object();
         private int mEventMask;
         private int mErrorMask;
 
@@ -30,10 +32,24 @@ namespace Keysight.ModularInstruments.Core.Module
         /// <summary>Raises event bits, as the device does when an event occurs.</summary>
         public void RaiseEvent(int eventBits)
         {
-            mSession[EventStatus] |= eventBits;
+            lock (mEventLock)
+            {
+                mSession[EventStatus] |= eventBits;
+            }
         }
 
         private void OnWrite(int offset, int value)
+        {
+            lock (mEventLock)
+            {
+                OnEventWrite(offset, value);
+            }
+            OnSpiWrite(offset, value);
+            OnABusWrite(offset, value);
+        }
+
+        /// <summary>Event registers; under the lock RaiseEvent takes, so no raised bit is lost.</summary>
+        private void OnEventWrite(int offset, int value)
         {
             switch (offset)
             {
@@ -56,8 +72,6 @@ namespace Keysight.ModularInstruments.Core.Module
                     mSession[ErrorStatus] &= ~value;
                     break;
             }
-            OnSpiWrite(offset, value);
-            OnABusWrite(offset, value);
         }
 
         /// <summary>Lets the simulated SPI masters react to a write.</summary>

@@ -1054,8 +1054,8 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
 			// Converts seconds to ticks of 100 ns, rounded to nearest: 1.5 s gives 15,000,000 and
 			// the 429 s ceiling gives 4,290,000,000 ticks. That ceiling times 1e7 is above
 			// int.MaxValue, so delays past about 214.7 s do not fit a positive int count; the
-			// register receives the truncated bit pattern.
-			var count = (int)(secs / 100e-9 + 0.5);
+			// register receives the count as an unsigned 32-bit pattern.
+			var count = (int)(uint)(secs / 100e-9 + 0.5);
 		    WriteRegWithPeerForwarding(timerReg, count);
 		}
 

@@ -55,6 +55,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge
 
             // clear slaveSelect field in control register
             mControlReg.Field(AlteraQuartusSpiMaster.SpiControlBF.SlaveSelect).Write(0);
+            IsInitialized = true;
         }
 
         /// <summary>

@@ -62,10 +62,17 @@ namespace Keysight.ModularInstruments.Core.Spi
         bool Lock();
         bool Lock(int timeoutMilliseconds);
         void Unlock();
+        void Select();
         void AutoSelect();
+        void Deselect();
         void SendByte(byte data);
         byte ReceiveByte();
         byte ReceiveByteWithPrompt(byte prompt);
+        short ReceiveWordWithPrompt(short prompt);
+        int ReceiveIntegerWithPrompt(int prompt);
+        byte[] ReceiveBlock(int count, byte prompt);
+        void ReceiveBlock(byte[] data);
+        bool ErrorQuery();
     }
 }
 

@@ -3,7 +3,9 @@
 // the pending-change flag of each property so src's UpdateRegValues encodes it.
 // Choices (values are written raw into bit fields): TriggerDirection In 0 / Out 1, TriggerMode
 // Edge 0 / Level 1, TriggerPolarity ActiveHigh 0 / ActiveLow 1, TriggerTermination Low 0 /
-// High 1, PxiTrigger Backplane0..7 = 0..7 (PxiLine0 = Backplane0); LogicalTrigger
+// High 1, PxiTrigger Backplane0..7 = 0..7 (PxiLine0 = Backplane0), TriggerSource TTLTrg0..
+// PxieDstarA = 0..6 in src's select order (so the default source is one every trigger supports;
+// src's triggers reset with every field pending, the source too); LogicalTrigger
 // CrowbarTrigger = Trig1, InternalTrigger = Trig2, PxieStar_Rear = Trig3, PxieStar_Front = Trig4
 // (the only values src's constructors accept for those roles).
 using System;
@@ -79,7 +81,6 @@ namespace Keysight.ModularInstruments.Trigger
 
     public enum TriggerSource
     {
-        None,
         TTLTrg0,
         TTLTrg1,
         TTLTrg2,

@@ -419,13 +419,10 @@ namespace Keysight.ModularInstruments.Core.Module
         #endregion
 
         #region Boards and FPGAs
+        /// <summary>The board at that index, or null when the module has none there.</summary>
         public virtual ICoreBoard GetBoard(int boardIndex)
         {
-            if (boardIndex < 0 || boardIndex >= mBoards.Length)
-            {
-                throw new InvalidParameterException(string.Format("Board index ({0}) out of range", boardIndex));
-            }
-            return mBoards[boardIndex];
+            return (boardIndex >= 0 && boardIndex < mBoards.Length) ? mBoards[boardIndex] : null;
         }
 
         public ICoreBoard GetBoard(CoreBoardIndex boardIndex)

@@ -6,7 +6,8 @@
 // index; a field keyed by a bit-field type goes to every register whose definition names that
 // type; Fields[i] and GetField(i) are the field with index i; setting a Value marks the register
 // dirty only when the image changes; Read() refreshes the image from the hardware. A register is
-// named after its enum value, and every alias of that value finds it by name too.
+// named after its enum value, and every alias of that value finds it by name too. A read and a
+// write of one register do not interleave (the event poller reads while the driver writes).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -241,6 +242,7 @@ namespace Keysight.ModularInstruments.Core.Register
     public class Reg32 : Reg<int>
     {
         private int mValue;
+        private readonly object mAccess = new object();
         protected ILogger mLogger = LogManager.RootLogger;
 
         public Reg32(string name, int offset, Type bfType, IRegDriver driver, RegType regType)
@@ -289,9 +291,12 @@ namespace Keysight.ModularInstruments.Core.Register
         /// <summary>Reads the hardware and refreshes the image.</summary>
         public override int Read32()
         {
-            mValue = DriverRead();
-            IsDirty = false;
-            return mValue;
+            lock (mAccess)
+            {
+                mValue = DriverRead();
+                IsDirty = false;
+                return mValue;
+            }
         }
 
         public int Read()
@@ -306,16 +311,22 @@ namespace Keysight.ModularInstruments.Core.Register
 
         public override void Write32(int value)
         {
-            mValue = value;
-            DriverWrite();
-            IsDirty = false;
+            lock (mAccess)
+            {
+                mValue = value;
+                DriverWrite();
+                IsDirty = false;
+            }
         }
 
         public virtual void Write32(IRegDriver driver, int value)
         {
-            mValue = value;
-            DriverWrite(driver);
-            IsDirty = false;
+            lock (mAccess)
+            {
+                mValue = value;
+                DriverWrite(driver);
+                IsDirty = false;
+            }
         }
 
         public void Write(int value)

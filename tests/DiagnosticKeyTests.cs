@@ -43,6 +43,7 @@ namespace Breckenridge.Tests
                 Assert.Equal(string.Empty, module.GetValue("ASSETNUMBER"));
                 Assert.Equal(0.0001, double.Parse(module.GetValue("BUSYLATENCYDELAY")));
                 Assert.Equal("null", module.GetValue("JTAG1"));
+                Assert.Equal("null", module.GetValue("JTAG2"));
                 Assert.Equal("1e3,1,10000,1024,1024", module.GetValue("ABUSLIMITS"));
                 string timing = module.GetValue("IOTIMING");
                 Assert.Contains("Common.Event: 100 reads", timing);

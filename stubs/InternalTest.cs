@@ -4,7 +4,8 @@
 // Choices: the argument string is "Name=value,Name=value"; in the ten-argument AddTestRecord the
 // first limit is a tolerance around the second when 'isTolerance' is set, else the two are the
 // low and high limits; the five-argument form passes when the value is not 0; the result code is
-// the first failed record's error code, 0 when all pass.
+// the first failed record's error code and its description the message (0 and "Passed" when all
+// pass); a test that throws gives ModuleSelfTestErrorCodes.Other and the exception's message.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -25,7 +26,6 @@ namespace Keysight.ModularInstruments.InternalTest
     {
         Running,
         Complete,
-        Aborted,
     }
 }
 

@@ -13,7 +13,7 @@ namespace Breckenridge.Tests
     /// <summary>J12 and the module's Temperature: a driver's ABusBase subclass handed to a module as its ABus.</summary>
     public class ABusTests
     {
-        private enum Node
+        internal enum Node
         {
             SlugVolts = ABusBase.ABUS_OFFSET_SLUG_001 + 3,
             Slug1Volts = ABusBase.ABUS_OFFSET_SLUG_002 + 1,
@@ -28,7 +28,7 @@ namespace Breckenridge.Tests
         }
 
         /// <summary>A module driver's ABus: carrier nodes only, no slug select register.</summary>
-        private class TestABus : ABusBase
+        internal class TestABus : ABusBase
         {
             private int mNode = (int)Node.VRef;
             private int mCaptureNode;

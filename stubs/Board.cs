@@ -53,12 +53,10 @@ namespace Keysight.ModularInstruments.Core.Fpga
     {
         protected AbstractFpgaBitFile(AbstractFlash flash, uint blocks, DataSwapping dataSwapping)
         {
-            Flash = flash;
             Blocks = blocks;
             DataSwapping = dataSwapping;
         }
 
-        public AbstractFlash Flash { get; private set; }
         public uint Blocks { get; private set; }
         public DataSwapping DataSwapping { get; private set; }
         public uint FlashStartBlock { get; set; }
@@ -100,17 +98,13 @@ namespace Keysight.ModularInstruments.Core.Fpga
 
         public CommonFpga(string name, IBitField major, IBitField minor, IBitField revision, string minimumVersion, AbstractFpgaBitFile bitFile)
         {
-            Name = name;
             mMajor = major;
             mMinor = minor;
             mRevision = revision;
             MinimumVersion = minimumVersion;
-            BitFile = bitFile;
         }
 
-        public string Name { get; private set; }
         public FpgaDeviceID DeviceID { get; set; }
-        public AbstractFpgaBitFile BitFile { get; private set; }
         public string MinimumVersion { get; set; }
 
         public string Version
@@ -362,7 +356,6 @@ namespace Keysight.ModularInstruments.Core.Flash
         public NonvolatileFileInfo(int id, NonvolatileFileType type, int block, uint offset, uint size, int extendedAddress, string name, bool isUserAccessible)
         {
             Id = id;
-            Type = type;
             Block = (uint)block;
             Offset = offset;
             SizeInBytes = size;
@@ -375,7 +368,6 @@ namespace Keysight.ModularInstruments.Core.Flash
         }
 
         public int Id { get; private set; }
-        public NonvolatileFileType Type { get; private set; }
         public uint Block { get; private set; }
         public uint Offset { get; private set; }
         public uint SizeInBytes { get; private set; }
@@ -384,8 +376,6 @@ namespace Keysight.ModularInstruments.Core.Flash
 
     public interface INonvolatileFileSystem
     {
-        byte[] ReadFile(int id);
-        void WriteFile(int id, byte[] data);
         string ReadFileAsString(int id);
         void WriteFile(int id, string text);
     }
@@ -412,13 +402,13 @@ namespace Keysight.ModularInstruments.Core.Flash
             return info;
         }
 
-        public byte[] ReadFile(int id)
+        private byte[] ReadFile(int id)
         {
             var info = Find(id);
             return mFlash.Read(mFlash.BlockAddress(info.Block) + info.Offset, (int)info.SizeInBytes);
         }
 
-        public void WriteFile(int id, byte[] data)
+        private void WriteFile(int id, byte[] data)
         {
             var info = Find(id);
             if (data.Length > info.SizeInBytes)

@@ -22,10 +22,7 @@ namespace Keysight.ModularInstruments.Core.Module
         public HardwareSimulation(MockSession session, string modelNumber, bool nonvolatileSimulation)
         {
             mSession = session;
-            ModelNumber = modelNumber;
         }
-
-        public string ModelNumber { get; private set; }
 
         public WriteNotifyDelegate WriteNotify { get { return OnWrite; } }
 

@@ -44,8 +44,6 @@ namespace Keysight.ModularInstruments.Core.Module
     {
         private readonly List<string> mInterfaces = new List<string>();
 
-        public IList<string> SupportedInterfaces { get { return mInterfaces; } }
-
         public void AddSupportInterface(string name)
         {
             mInterfaces.Add(name);

@@ -18,12 +18,8 @@ namespace Keysight.ModularInstruments.Core.Peripherals
 
         protected AbstractPeripheral(string name, AbstractRegisterSet registerSet)
         {
-            Name = name;
-            RegisterSet = registerSet;
         }
 
-        public string Name { get; private set; }
-        public AbstractRegisterSet RegisterSet { get; private set; }
         public bool IsInitialized { get; protected set; }
 
         public abstract void Initialize(bool isPowerOn);

@@ -248,11 +248,9 @@ namespace Keysight.ModularInstruments.Core.Register
         public Reg32(string name, int offset, Type bfType, IRegDriver driver, RegType regType)
             : base(name, offset, bfType, driver)
         {
-            RegType = regType;
             IsMemoryMapped = true;
         }
 
-        public RegType RegType { get; private set; }
         public bool IsMemoryMapped { get; set; }
         public virtual int SizeInBytes { get { return 4; } }
 

@@ -153,12 +153,10 @@ namespace Keysight.ModularInstruments.Core.Utility
         {
             Minimum = minimum;
             Maximum = maximum;
-            Units = units;
         }
 
         public T Minimum { get; private set; }
         public T Maximum { get; private set; }
-        public Units Units { get; private set; }
 
         /// <summary>Refuses a value outside Minimum..Maximum through the error log.</summary>
         public void CheckValidity(T value, string name, IErrorLog errorLog)
@@ -373,14 +371,10 @@ namespace Keysight.ModularInstruments.Core.Utility.Log
         void LogAppend(LoggingEvent loggingEvent);
     }
 
-    /// <summary>Keeps the events at or above its level in memory.</summary>
+    /// <summary>Writes the events at or above its level to the trace listeners.</summary>
     public class Logger : ILogger
     {
-        private readonly List<LoggingEvent> mEvents = new List<LoggingEvent>();
-
         public LogLevel LoggingLevel { get; set; } = LogLevel.Info;
-
-        public IList<LoggingEvent> Events { get { lock (mEvents) { return mEvents.ToList(); } } }
 
         public bool IsLoggingEnabledFor(LogLevel level)
         {
@@ -391,7 +385,7 @@ namespace Keysight.ModularInstruments.Core.Utility.Log
         {
             if (IsLoggingEnabledFor(loggingEvent.Level))
             {
-                lock (mEvents) { mEvents.Add(loggingEvent); }
+                Trace.WriteLine(loggingEvent.Message, loggingEvent.Level.ToString());
             }
         }
     }

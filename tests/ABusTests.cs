@@ -56,8 +56,7 @@ namespace Breckenridge.Tests
         private static M9xxxxModule Open(out HardwareSimulation sim)
         {
             var session = TestModule.Session();
-            sim = new HardwareSimulation(session, "M9xxxx", false);
-            session.WriteNotify = sim.WriteNotify;
+            sim = TestModule.Simulation(session);
             var module = TestModule.Create(session);
             module.Initialize();
             return module;

@@ -61,15 +61,9 @@ namespace Breckenridge.Tests
             {
                 using (var module = Open(session))
                 {
-                    var writes = new List<int>();
-                    var device = session.WriteNotify;
-                    session.WriteNotify = (offset, value) =>
-                    {
-                        if (offset == Reserved41) writes.Add(value);
-                        device(offset, value);
-                    };
+                    var writes = TestModule.RecordWrites(session);
                     module.SetValue("WriteLoop", "Reserved41,3,12,4");
-                    Assert.Equal(new[] { 3, 7, 11 }, writes);
+                    Assert.Equal(new[] { 3, 7, 11 }, writes.Where(w => w.Offset == Reserved41).Select(w => w.Value));
                     Assert.Equal(11, session[Reserved41]);
 
                     session[Reserved41] = 0x5A5A;

@@ -22,8 +22,7 @@ namespace Breckenridge.Tests
         public void HandlersAreCalledWhenTheirBitRisesAndNotAfterRemoval()
         {
             var session = TestModule.Session();
-            var sim = new HardwareSimulation(session, "M9xxxx", false);
-            session.WriteNotify = sim.WriteNotify;
+            var sim = TestModule.Simulation(session);
             using (var module = TestModule.Create(session))
             {
                 module.Initialize();

@@ -49,15 +49,6 @@ namespace Breckenridge.Tests
             }
         }
 
-        /// <summary>Records the offsets the driver writes; the simulation still reacts.</summary>
-        private static List<int> RecordWrites(MockSession session)
-        {
-            var writes = new List<int>();
-            var simulation = session.WriteNotify;
-            session.WriteNotify = (offset, value) => { writes.Add(offset); simulation(offset, value); };
-            return writes;
-        }
-
         [Fact]
         public void J1_InitializeLogsTheCorruptCarrierAndSetsUpTheModule()
         {
@@ -131,13 +122,13 @@ namespace Breckenridge.Tests
             var reg = module.CommonReg;
             var command = reg.RegArrayPlugIn[(int)CommonPluginReg.Cmd];
             command.Value32 = 0x5A;
-            var writes = RecordWrites(session);
+            var writes = TestModule.RecordWrites(session);
             module.UpdateRegValues(true);
             Assert.Empty(writes);
             module.ApplyRegValuesToHw(true);
 
             var order = reg.RegArrayPlugIn.Concat(reg.RegArrayCarrier.Take(2)).Concat(reg.RegArrayCommon);
-            Assert.Equal(order.Where(r => r != null).Select(r => r.Offset), writes);
+            Assert.Equal(order.Where(r => r != null).Select(r => r.Offset), writes.Select(w => w.Offset));
             Assert.Equal(0x5A, session[command.Offset]);
             Assert.False(module.AnyRegSettingsDirty);
 
@@ -154,12 +145,12 @@ namespace Breckenridge.Tests
             {
                 module.Initialize();
                 var threshold = module.CommonReg.TrigThreshld1;
-                var writes = RecordWrites(session);
+                var writes = TestModule.RecordWrites(session);
 
                 threshold.Value = 0x123;
                 Assert.True(module.AnyRegSettingsDirty);
                 module.ApplyRegValuesToHw(false);
-                Assert.Equal(new[] { 0x020 }, writes);
+                Assert.Equal(new[] { 0x020 }, writes.Select(w => w.Offset));
                 Assert.Equal(0x123, session[0x020]);
 
                 threshold.Value = 0x456;

@@ -73,8 +73,7 @@ namespace Breckenridge.Tests
         {
             File.WriteAllText(Path.Combine(mFolder, "M9xxxx_AbusTestConfiguration_1.txt"), configuration);
             session = TestModule.Session();
-            sim = new HardwareSimulation(session, "M9xxxx", false);
-            session.WriteNotify = sim.WriteNotify;
+            sim = TestModule.Simulation(session);
             var module = new DriverModule(session, mFolder);
             module.Initialize();
             return module;

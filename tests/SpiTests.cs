@@ -32,8 +32,7 @@ namespace Breckenridge.Tests
 
             public Rig(bool altera)
             {
-                Sim = new HardwareSimulation(Session, "M9xxxx", false);
-                Session.WriteNotify = Sim.WriteNotify;
+                Sim = TestModule.Simulation(Session);
                 Module = TestModule.Create(Session);
                 if (altera)
                 {

@@ -21,6 +21,23 @@ namespace Breckenridge.Tests
             return session;
         }
 
+        /// <summary>The device model, created before the module so the test keeps hold of it.</summary>
+        public static HardwareSimulation Simulation(MockSession session)
+        {
+            var simulation = new HardwareSimulation(session, "M9xxxx", false);
+            session.WriteNotify = simulation.WriteNotify;
+            return simulation;
+        }
+
+        /// <summary>Records the (offset, value) of each driver write; the simulation still reacts.</summary>
+        public static List<(int Offset, int Value)> RecordWrites(MockSession session)
+        {
+            var writes = new List<(int Offset, int Value)>();
+            var simulation = session.WriteNotify;
+            session.WriteNotify = (offset, value) => { writes.Add((offset, value)); simulation(offset, value); };
+            return writes;
+        }
+
         public static M9xxxxModule Create(MockSession session = null, Dictionary<string, string> options = null)
         {
             session = session ?? Session();

@@ -40,13 +40,11 @@ namespace Keysight.ModularInstruments.Core.Module
     {
     }
 
+    /// <summary>What a module reports it supports; nothing here asks for it.</summary>
     public class Capabilities
     {
-        private readonly List<string> mInterfaces = new List<string>();
-
         public void AddSupportInterface(string name)
         {
-            mInterfaces.Add(name);
         }
     }
 

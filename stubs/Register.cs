@@ -510,7 +510,6 @@ namespace Keysight.ModularInstruments.Core.Register
 
     public class RegFactory
     {
-        private static readonly Dictionary<string, Type> sRegisterTypes = new Dictionary<string, Type>();
         private readonly int mBaseAddress;
         private readonly ConstructRegDelegate mConstruct;
 
@@ -522,9 +521,9 @@ namespace Keysight.ModularInstruments.Core.Register
 
         public RegFactory(ICoreModule module, ConstructRegDelegate construct) : this(0, module, construct) { }
 
+        /// <summary>Names a register class for the host's tools; nothing here looks it up.</summary>
         public static void RegisterType(string name, Type type)
         {
-            lock (sRegisterTypes) { sRegisterTypes[name] = type; }
         }
 
         public IRegister[] CreateRegArray(RegDef[] regDefs, Type enumType, IRegDriver driver, string moduleName)

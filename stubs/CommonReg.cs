@@ -77,7 +77,8 @@ namespace Keysight.ModularInstruments.Core.Module
             RegArrayCommonCarrierDirtyBit = new DirtyBit(() => RegArrayCommonCarrier);
             RegArrayPlugInDirtyBit = new DirtyBit(() => RegArrayPlugIn);
             RegArrayPlugIn64DirtyBit = new DirtyBit(() => RegArrayPlugIn64);
-            RegArrayCarrierDirtyBit = new DirtyBit(() => RegArrayCarrier);
+            // src writes only carrier registers 0..1 in the carrier step; the Carrier group writes the rest.
+            RegArrayCarrierDirtyBit = new DirtyBit(() => RegArrayCarrier, HeldByGroup);
         }
 
         public IRegister[] RegArrayCommon { get; set; }

@@ -141,14 +141,18 @@ namespace Keysight.ModularInstruments.Core.Register
         void UpdateRegVal();
     }
 
-    /// <summary>Dirty state of a register array: dirty while any of its registers is.</summary>
+    /// <summary>Dirty state of a register array: dirty while any of its registers is. Clearing it
+    /// clears its registers, except those that leftToGroup names: a register group holds them and
+    /// writes or clears them in its own step.</summary>
     public class DirtyBit
     {
         private readonly Func<IRegister[]> mRegisters;
+        private readonly Func<IRegister, bool> mLeftToGroup;
 
-        public DirtyBit(Func<IRegister[]> registers)
+        public DirtyBit(Func<IRegister[]> registers, Func<IRegister, bool> leftToGroup = null)
         {
             mRegisters = registers;
+            mLeftToGroup = leftToGroup ?? (r => false);
         }
 
         public bool IsDirty
@@ -158,7 +162,7 @@ namespace Keysight.ModularInstruments.Core.Register
             {
                 foreach (var register in mRegisters() ?? new IRegister[0])
                 {
-                    if (register != null)
+                    if (register != null && !mLeftToGroup(register))
                     {
                         register.IsDirty = value;
                     }
@@ -597,6 +601,11 @@ namespace Keysight.ModularInstruments.Core.Register
         {
             mGroups.RemoveAll(g => g.Name == name);
             mGroups.Add(new RegisterGroup(name, registers));
+        }
+
+        protected bool HeldByGroup(IRegister register)
+        {
+            return mGroups.Any(g => g.Registers.Contains(register));
         }
 
         public IRegister GetRegister(string group, string name)

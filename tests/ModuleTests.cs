@@ -153,11 +153,18 @@ namespace Breckenridge.Tests
                 Assert.Equal(new[] { 0x020 }, writes.Select(w => w.Offset));
                 Assert.Equal(0x123, session[0x020]);
 
+                // Past the carrier step's registers 0..1, the Carrier group writes it.
+                module.CommonReg.RegArrayCarrier[(int)CommonPluginCarrierReg.PxieTriggerOut].Value32 = 0x77;
+                module.ApplyRegValuesToHw(false);
+                Assert.Equal(new[] { 0x020, 0x414 }, writes.Select(w => w.Offset));
+                Assert.Equal(0x77, session[0x414]);
+                Assert.False(module.AnyRegSettingsDirty);
+
                 threshold.Value = 0x456;
                 module.ClearDirtyRegSettings();
                 Assert.False(module.AnyRegSettingsDirty);
                 module.ApplyRegValuesToHw(false);
-                Assert.Single(writes);
+                Assert.Equal(2, writes.Count);
 
                 session[0x020] = 0x789;
                 module.RegisterRefresh();

@@ -103,6 +103,17 @@ namespace Breckenridge.Tests
             Assert.All(new FlashReader(module.GetBoard(CoreBoardIndex.Carrier).Flash, 0, 1, 0).Read(0, 8), b => Assert.Equal(0xFF, b));
         }
 
+        [Fact]
+        public void AListedVersionWithLowerCaseHexInItsFileNameIsProgrammed()
+        {
+            var module = mHw.Module();
+            var data = mHw.BitFile("M9xxxx_C03_0.4.c.1.bit", 64, 3);
+
+            Assert.Contains("0.4.C.1", module.GetAvailableFpgaVersions(0).Split(','));
+            Assert.Equal(FpgaUpdateStatusEnum.CompleteCarrier, module.ProgramFpga(0, 0, "0.4.C.1", false, true));
+            Assert.Equal(data, mHw.Flash(data.Length));
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]

@@ -674,7 +674,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
                 var regex = string.Format("^.*" + FpgaPrefix + "_" + boardTypeVersion + @"_(.*)\.{0}$", extension);
                 var compatibleVersions = CompatibleFpgaVersions(boardIndex);
                 var sb = new StringBuilder();
-                foreach (var fileName in Directory.GetFiles(location, searchPattern))
+                foreach (var fileName in Directory.GetFiles(location, searchPattern, new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive }))
                 {
                     var rev = Regex.Replace(fileName, regex, "$1", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant).ToUpperInvariant();
                     // Only names whose captured part is four dot-separated hex numbers and that
@@ -707,7 +707,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
                 var location = GetFpgaFileLocation();
                 var searchPattern = FpgaPrefix + "_" + type + "_" + specifier + "." + extension;
 
-                var paths = Directory.GetFiles(location, searchPattern);
+                var paths = Directory.GetFiles(location, searchPattern, new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive });
 
                 for (int i = 0; i < paths.Length; i++)
                 {

@@ -105,6 +105,12 @@ namespace Breckenridge.Tests
             Assert.Equal(expected[0], one[0], 9);
             Assert.Equal(one[0], single);
             Assert.Equal(one, captures[2]);
+
+            // A capture asked for on apply holds the bus, so the reader waits for its result.
+            sim.SetABusSamples((int)Node.VRef, 2000);
+            abus.StartCaptureOnApply = true;
+            abus.ApplyRegValuesToHw(false);
+            Assert.Equal((2000 * 10.0 / (fullScaleCounts * 4) - 0.5) / 2.0 * 100, abus.LastSingleSampleResult(out _), 9);
         }
 
         [Theory]

@@ -198,6 +198,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.ABus
         /// just before the capture command is written, so one request triggers at most one capture.
         /// </summary>
         private bool mStartCapture;
+        private bool mStartCaptureOnApply;
 
         protected IDictionary<int, NodeInfo> mNodeInfoArrayCarrier;
         protected IDictionary<int, NodeInfo> mNodeInfoArraySlug;
@@ -222,7 +223,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.ABus
         /// <summary>
         /// Bit values for the pending-change tracking of SettingsBase. All covers the five
         /// register-backed settings and leaves out StartCaptureOnApply, which is tracked through
-        /// mStartCapture.
+        /// mStartCaptureOnApply.
         /// </summary>
         protected enum PropertyChanged : uint
         {
@@ -528,8 +529,8 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.ABus
         public bool StartCaptureOnApply {
             // When set, the next ApplyRegValuesToHw starts a capture if it can take the semaphore
             // without waiting. The flag is cleared in either case.
-            get { return mStartCapture; }
-            set { mStartCapture = value; }
+            get { return mStartCaptureOnApply; }
+            set { mStartCaptureOnApply = value; }
         }
         #endregion
 
@@ -770,7 +771,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.ABus
             {
                 //we check for start capture because while this is not a common 'property'
                 //it must be satisfied during the Update and Apply functions-
-                return base.AnyPropertyChangePending || mStartCapture || EnablePolling != mCurrentCaptureInfo.mIsPolling;
+                return base.AnyPropertyChangePending || mStartCapture || mStartCaptureOnApply || EnablePolling != mCurrentCaptureInfo.mIsPolling;
             }
         }
 
@@ -804,7 +805,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.ABus
         {
             // A pending capture makes the settings count as dirty, so the framework still calls
             // ApplyRegValuesToHw even when no register changed.
-            get { return (mABusRegSettingsDirtyCarrier || mABusRegSettingsDirtySlug || mStartCapture); }
+            get { return (mABusRegSettingsDirtyCarrier || mABusRegSettingsDirtySlug || mStartCapture || mStartCaptureOnApply); }
         }
 
         public override void ClearDirtyRegSettings()
@@ -1480,6 +1481,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.ABus
 
                 mModule= null;
             }
+            mSemaphore.Dispose();
         }
 
         #endregion

@@ -70,7 +70,7 @@ namespace Keysight.ModularInstruments.Core.Module
 
     /// <summary>
     /// A MAX1031 ADC on an SPI chip select. Bytes it decodes: 1ccccsst is a conversion of channel
-    /// cccc (t: temperature first); 01wwxxxx is setup (ww 2 or 3: the next byte is a mode register);
+    /// cccc (t: temperature first); 01xxxxww is setup (ww 2 or 3: the next byte is a mode register);
     /// 0001xxxx is reset (drops unread results). Results are shifted out on the following bytes:
     /// temperature as 12-bit two's complement in 1/8 degree, voltage as a 10-bit code
     /// (V * 1024 / 2.5) shifted left by 2, each in two bytes, high byte first.
@@ -104,7 +104,7 @@ namespace Keysight.ModularInstruments.Core.Module
             }
             else if ((data & 0xC0) == 0x40)
             {
-                mModeRegisterNext = ((data >> 4) & 3) >= 2;
+                mModeRegisterNext = (data & 3) >= 2;
             }
             else if ((data & 0xF0) == 0x10)
             {

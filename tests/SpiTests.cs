@@ -160,7 +160,7 @@ namespace Breckenridge.Tests
         {
             var adc = Adc(out var rig, out var chip);
             // Reset, out of reset, setup loading the bipolar then the unipolar mode byte, averaging.
-            Assert.Equal(new byte[] { 0x18, 0x10, 0x7A, 0x00, 0x6A, 0x00, 0x00 }, rig.Sent);
+            Assert.Equal(new byte[] { 0x18, 0x10, 0x6B, 0x00, 0x6A, 0x00, 0x20 }, rig.Sent);
 
             chip.Voltages[11] = 1.7;
             chip.Voltages[3] = 0.3;
@@ -179,11 +179,21 @@ namespace Breckenridge.Tests
         [Fact]
         public void Max1031AveragingRoundsUpToAStepAndRefusesOutsideOneToSixteen()
         {
-            var adc = Adc(out _, out _);
+            var adc = Adc(out var rig, out _);
             adc.Averaging = 13;
             Assert.Equal(16, adc.Averaging);
             Assert.Throws<Exception>(() => adc.Averaging = 0);
             Assert.Throws<Exception>(() => adc.Averaging = 17);
+
+            // While another user holds the shared master past the lock timeout, nothing is sent.
+            var held = new System.Threading.ManualResetEventSlim();
+            var other = new System.Threading.Thread(() => { rig.Spi.Lock(); held.Set(); System.Threading.Thread.Sleep(200); rig.Spi.Unlock(); });
+            other.Start();
+            held.Wait();
+            int sent = rig.Sent.Count;
+            Assert.Throws<SoftwareTimeoutException>(() => adc.Averaging = 4);
+            other.Join();
+            Assert.Equal(sent, rig.Sent.Count);
         }
     }
 }

@@ -92,7 +92,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Max1031
             mRegisters.Setup.Field(SetupBF.ReferenceModeConfiguration).Value = 2;
             mRegisters.Setup.Field(SetupBF.UnipolarBipolarWriteControl).Value = 0;
             mRegisters.Averaging.Field(AveragingBF.AveragingEnable).Value = 0;
-            mRegisters.Averaging.Field(AveragingBF.AveragingRegisterSelect).Value = 0;
+            mRegisters.Averaging.Field(AveragingBF.AveragingRegisterSelect).Value = 1;
             mRegisters.Averaging.Field(AveragingBF.SingleChannelScanCount).Value = 0;
             mRegisters.BipolarMode.Value = 0;
             mRegisters.UnipolarMode.Value = 0;
@@ -311,23 +311,33 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Max1031
                 // Counts round up to the next supported step: 5 becomes 8 and 13 becomes 16.
                 if (value > 16 | value < 1)
                     throw new Exception("Can only average up to 16");
-                mAveragingEnabled = true;
-                if (value == 1)
-                    mAveragingEnabled = false;
-                else if (value <= 4)
-                    mAveraging = SingleChannelAveragingCount.Average4;
-                else if (value <= 8)
-                    mAveraging = SingleChannelAveragingCount.Average8;
-                else if (value <= 12)
-                    mAveraging = SingleChannelAveragingCount.Average12;
-                else if (value <= 16)
-                    mAveraging = SingleChannelAveragingCount.Average16;
+                if (!mSession.Lock())
+                    throw new SoftwareTimeoutException("Internal Error: Max1031 Averaging could not get lock");
 
-                // Apply(false) lets the register layer skip the write when the value is unchanged.
-                mRegisters.Averaging.Field(AveragingBF.AveragingRegisterSelect).Value = 1; //Conversion register select
-                mRegisters.Averaging.Field(AveragingBF.SingleChannelScanCount).Value = (int)mAveraging;
-                mRegisters.Averaging.Field(AveragingBF.AveragingEnable).Value = (mAveragingEnabled) ? 1 : 0;
-                ((Reg32Enumerable)mRegisters.Averaging).Apply(false);
+                try
+                {
+                    mAveragingEnabled = true;
+                    if (value == 1)
+                        mAveragingEnabled = false;
+                    else if (value <= 4)
+                        mAveraging = SingleChannelAveragingCount.Average4;
+                    else if (value <= 8)
+                        mAveraging = SingleChannelAveragingCount.Average8;
+                    else if (value <= 12)
+                        mAveraging = SingleChannelAveragingCount.Average12;
+                    else if (value <= 16)
+                        mAveraging = SingleChannelAveragingCount.Average16;
+
+                    // Apply(false) lets the register layer skip the write when the value is unchanged.
+                    mRegisters.Averaging.Field(AveragingBF.AveragingRegisterSelect).Value = 1; //Conversion register select
+                    mRegisters.Averaging.Field(AveragingBF.SingleChannelScanCount).Value = (int)mAveraging;
+                    mRegisters.Averaging.Field(AveragingBF.AveragingEnable).Value = (mAveragingEnabled) ? 1 : 0;
+                    ((Reg32Enumerable)mRegisters.Averaging).Apply(false);
+                }
+                finally
+                {
+                    mSession.Unlock();
+                }
             }
         }
     }

@@ -48,9 +48,9 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Max1031
             new BitFieldDef((int)RegisterNames.Conversion, (int)ConversionBF.ConversionRegisterSelect,7,7),
 
             //Setup 2
-            new BitFieldDef((int)RegisterNames.Setup, (int)SetupBF.ClockModeSelect,0,1),
+            new BitFieldDef((int)RegisterNames.Setup, (int)SetupBF.ClockModeSelect,4,5),
             new BitFieldDef((int)RegisterNames.Setup, (int)SetupBF.ReferenceModeConfiguration,2,3),
-            new BitFieldDef((int)RegisterNames.Setup, (int)SetupBF.UnipolarBipolarWriteControl,4,5),
+            new BitFieldDef((int)RegisterNames.Setup, (int)SetupBF.UnipolarBipolarWriteControl,0,1),
             new BitFieldDef((int)RegisterNames.Setup, (int)SetupBF.SetupRegisterSelect,6,7),
 
             //Averaging

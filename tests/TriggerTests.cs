@@ -78,7 +78,7 @@ namespace Breckenridge.Tests
 
             trigger.ResetProperties();
             Apply(trigger);
-            Assert.Equal(2250, session[0x020]);
+            Assert.Equal(2253, session[0x020]);
             Assert.Equal(1, Bit(session[0x028], 29));
 
             trigger.Threshold = -3.5;
@@ -88,7 +88,7 @@ namespace Breckenridge.Tests
             Assert.Equal(0, Bit(session[0x028], 29));
             trigger.Threshold = 3.5;
             Apply(trigger);
-            Assert.Equal(3477, session[0x020]);
+            Assert.Equal(3482, session[0x020]);
         }
 
         [Fact]
@@ -134,6 +134,7 @@ namespace Breckenridge.Tests
             var line2 = module.Triggers[4];
 
             line0.Invert = true;
+            line0.Mode = TriggerMode.Level;
             line0.Duration = 64 * Period;
             Assert.True(line0.Invert);
             Assert.Equal(64 * Period, line0.Duration);
@@ -144,6 +145,7 @@ namespace Breckenridge.Tests
             var resource = module.TriggerResources[2];
             Assert.Same(resource, line0.HardwareTrigger);
             Assert.True(resource.Enabled && resource.Invert);
+            Assert.Equal(TriggerMode.Level, resource.Mode);
             Assert.Equal(64 * Period, resource.Duration);
             Assert.Equal(PxiTrigger.Backplane0, resource.PxiTriggerSelect);
 
@@ -160,6 +162,12 @@ namespace Breckenridge.Tests
             module.ApplyRegValuesToHw(false);
             // line2's cached defaults: 1 us = 100 periods (count 50, exponent 1), line 2, drive off.
             Assert.Equal((50 << 26) | (1 << 21) | (2 << 8), session[0x038]);
+
+            // A reset unbinds the line and leaves it disabled, so it can be bound again.
+            line2.ResetProperties();
+            Assert.False(line2.Enabled);
+            line2.Enabled = true;
+            Assert.Same(resource, ((PxiBackplaneTrigger)line2).HardwareTrigger);
         }
 
         [Fact]

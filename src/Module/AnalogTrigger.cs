@@ -189,10 +189,9 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
             // clears all pending flags when it returns.
             if (PropertyChangePending(TriggerPropertyChanged.Threshold))
             {
-                // (1 << 11) / 5 uses integer division, so the scale is 409 counts per volt. For
-                // example, 0.5 V gives floor(5.5 * 409 + 0.5) = 2250, -3.5 V gives 614, and 3.5 V
-                // gives 3477.
-                int thresholdBitFieldValue = (int)Math.Floor((mThreshold + 5) * ((1 << 11) / 5) + 0.5);
+                // The scale is (1 << 11) / 5 = 409.6 counts per volt. For example, 0.5 V gives
+                // floor(5.5 * 409.6 + 0.5) = 2253, -3.5 V gives 614, and 3.5 V gives 3482.
+                int thresholdBitFieldValue = (int)Math.Floor((mThreshold + 5) * ((1 << 11) / 5.0) + 0.5);
                 mBitFieldTrigThreshold.Value = thresholdBitFieldValue;
             }
 

@@ -98,9 +98,9 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
 		/// </summary>
 		public ICoreTrigger HardwareTrigger
 		{
-			// Only members that may run unbound check mHardwareTrigger first. Validate,
-			// GenerateTrigger and the Mode setter go through here and so fail through the error
-			// log while no resource is bound.
+			// Only members that may run unbound check mHardwareTrigger first. Validate and
+			// GenerateTrigger go through here and so fail through the error log while no resource
+			// is bound.
 			get
 			{
 				// the hardware resource must have been set, users must set the Enabled property
@@ -186,6 +186,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
 				mHardwareTrigger.Enabled = false;
 
 				DetachHardwareTrigger();
+				mEnabled = false;
 			}
 		}
 
@@ -396,9 +397,10 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
 			}
 			set
 			{
-				// Unlike the other setters, this one is not guarded, so setting Mode while unbound
-				// fails before the cache is updated.
-				HardwareTrigger.Mode = value;
+				if (mHardwareTrigger != null)
+				{
+					HardwareTrigger.Mode = value;
+				}
 				mMode = value;
 			}
 		}

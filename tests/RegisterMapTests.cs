@@ -39,6 +39,9 @@ namespace Breckenridge.Tests
             set.Registers[(int)eCommonReg.VersionSlot].GetField(2).Write(0xA5);
             Assert.Equal(0x02A50305, session[0x430]);
             Assert.Equal(5, set.Registers[(int)eCommonReg.VersionSlot].GetField(4).Read());
+            // LedControl brightness is bits 0..1, below the show-settings bit 2.
+            session[0x008] = 0x5;
+            Assert.Equal(1, set.LedControl.GetField(3).Read());
         }
 
         [Fact]

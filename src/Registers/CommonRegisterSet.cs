@@ -207,7 +207,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Registers {
                 new BitFieldDef((int)eCommonReg.Command, 1, 0),//{eCommonCommands.SetSampleCounter, mask = 1<< 0 }, 
                 new BitFieldDef((int)eCommonReg.Command, 2, 1),//{eCommonCommands.LoadSampleCounter, mask = 1<< 1}, 
                 new BitFieldDef((int)eCommonReg.Command, 3, 2),//{eCommonCommands.GenSwEvent, mask = 1<< 2}, 
-                new BitFieldDef((int)eCommonReg.Command, 4, 0, 2),//{eCommonCommands.TimingMarkerSel, mask = 3<<0},// ( 1 << 1 | 1 << 0)
+                new BitFieldDef((int)eCommonReg.Command, 4, 0, 1),//{eCommonCommands.TimingMarkerSel, mask = 3<<0},// ( 1 << 1 | 1 << 0)
                 new BitFieldDef((int)eCommonReg.Command, 0, 3),//{eCommonCommands.ArchitectureReset, mask = 1<< 3},
                 new BitFieldDef((int)eCommonReg.Command, 5, 4),//{eCommonCommands.TrigOut0Gen, mask = 1 << 4},
                 new BitFieldDef((int)eCommonReg.Command, 7, 5),//{eCommonCommands.SourceSelClr, mask = 1 << 5}, 
@@ -332,7 +332,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Registers {
                 new BitFieldDef((int)eCommonReg.LedControl, 0,0),//{eCommonLedControl.LedStaticControlOn, mask = 0x01 << 0},
                 new BitFieldDef((int)eCommonReg.LedControl, 1,1),//{eCommonLedControl.LedBlinkOn, mask = 0x01 << 1},
                 new BitFieldDef((int)eCommonReg.LedControl, 2,2),//{eCommonLedControl.LedShowSettings, mask = 0x01 << 2},
-                new BitFieldDef((int)eCommonReg.LedControl, 3,0,2),//{eCommonLedControl.LedBrightness,  mask = 0x03}
+                new BitFieldDef((int)eCommonReg.LedControl, 3,0,1),//{eCommonLedControl.LedBrightness,  mask = 0x03}
             };
         }
 

@@ -360,7 +360,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
 				                // No file is created when the read returns no data.
 				                if (data != null && data.Length > 0)
 				                {
-				                    var file = new FileStream(tokens[3], FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
+				                    using var file = new FileStream(tokens[3], FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
 				                    file.Write(data, 0, data.Length);
 				                    file.Flush();
 				                    file.Close();

@@ -185,8 +185,8 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
 				// the enabled property is never modified by the software.
 				mHardwareTrigger.Enabled = false;
 
-				DetachHardwareTrigger();
-				mEnabled = false;
+				// As in Reset, clearing the public Enabled detaches the resource.
+				Enabled = false;
 			}
 		}
 

@@ -109,9 +109,9 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.AlteraQuartusSpiMaster
             mReceivePending = false;
         }
 
-        private byte Ordered(byte a)
+        private byte Ordered(byte value)
         {
-            return mBitSwap ? BitReverse.ReverseBits(a) : a;
+            return mBitSwap ? BitReverse.ReverseBits(value) : value;
         }
 
         protected void WaitForStatusBit(SpiStatusBF bit, bool state)
@@ -388,15 +388,15 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.AlteraQuartusSpiMaster
         public short ReceiveWordWithPrompt(short prompt)
         {
             var temp = Word2Array(prompt);
-            short dataLow, dataHigh;
+            short firstReply, secondReply;
             lock (mMaster.Resource)
             {
-                dataLow = ReceiveByteWithPrompt(temp[0]);
-                dataHigh = ReceiveByteWithPrompt(temp[1]);
+                firstReply = ReceiveByteWithPrompt(temp[0]);
+                secondReply = ReceiveByteWithPrompt(temp[1]);
             }
             // For example, the replies 0x12 and then 0x34 give 0x1234 when MsBitFirst, and 0x3412
             // otherwise.
-            return FirstBit == BitOrder.MsBitFirst ? (short)((dataLow << 8) + dataHigh) : (short)((dataHigh << 8) + dataLow);
+            return FirstBit == BitOrder.MsBitFirst ? (short)((firstReply << 8) + secondReply) : (short)((secondReply << 8) + firstReply);
         }
 
         public int ReceiveIntegerWithPrompt(int prompt)

@@ -112,13 +112,13 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.CoreSpiMaster
         {
             Registers = registers;
 
-            ReceiveData = new Reg32T<CoreSpiMasterReceiveDataBF>((Reg32)registers[0]);
-            ReceiveData1 = new Reg32T<CoreSpiMasterReceiveData1BF>((Reg32)registers[1]);
-            TransmitData = new Reg32T<CoreSpiMasterTransmitDataBF>((Reg32)registers[2]);
-            TransmitData1 = new Reg32T<CoreSpiMasterTransmitData1BF>((Reg32)registers[3]);
-            ControlStatus = new Reg32T<CoreSpiMasterControlStatusBF>((Reg32)registers[4]);
-            ClockDivider = new Reg32T<CoreSpiMasterClockDividerBF>((Reg32)registers[5]);
-            SlaveSelect = new Reg32T<CoreSpiMasterSlaveSelectBF>((Reg32)registers[6]);
+            ReceiveData = new Reg32T<CoreSpiMasterReceiveDataBF>((Reg32)registers[(int)RegisterNames.CoreSpiMasterReceiveData]);
+            ReceiveData1 = new Reg32T<CoreSpiMasterReceiveData1BF>((Reg32)registers[(int)RegisterNames.CoreSpiMasterReceiveData1]);
+            TransmitData = new Reg32T<CoreSpiMasterTransmitDataBF>((Reg32)registers[(int)RegisterNames.CoreSpiMasterTransmitData]);
+            TransmitData1 = new Reg32T<CoreSpiMasterTransmitData1BF>((Reg32)registers[(int)RegisterNames.CoreSpiMasterTransmitData1]);
+            ControlStatus = new Reg32T<CoreSpiMasterControlStatusBF>((Reg32)registers[(int)RegisterNames.CoreSpiMasterControlStatus]);
+            ClockDivider = new Reg32T<CoreSpiMasterClockDividerBF>((Reg32)registers[(int)RegisterNames.CoreSpiMasterClockDivider]);
+            SlaveSelect = new Reg32T<CoreSpiMasterSlaveSelectBF>((Reg32)registers[(int)RegisterNames.CoreSpiMasterSlaveSelect]);
         }
 
         /// <summary>
@@ -144,13 +144,13 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.CoreSpiMaster
             if (manager != null)
                 manager.AddGroup(groupName, Registers); 
             
-            ReceiveData = new Reg32T<CoreSpiMasterReceiveDataBF>((Reg32)Registers[0]);
-            ReceiveData1 = new Reg32T<CoreSpiMasterReceiveData1BF>((Reg32)Registers[1]);
-            TransmitData = new Reg32T<CoreSpiMasterTransmitDataBF>((Reg32)Registers[2]);
-            TransmitData1 = new Reg32T<CoreSpiMasterTransmitData1BF>((Reg32)Registers[3]);
-            ControlStatus = new Reg32T<CoreSpiMasterControlStatusBF>((Reg32)Registers[4]);
-            ClockDivider = new Reg32T<CoreSpiMasterClockDividerBF>((Reg32)Registers[5]);
-            SlaveSelect = new Reg32T<CoreSpiMasterSlaveSelectBF>((Reg32)Registers[6]);
+            ReceiveData = new Reg32T<CoreSpiMasterReceiveDataBF>((Reg32)Registers[(int)RegisterNames.CoreSpiMasterReceiveData]);
+            ReceiveData1 = new Reg32T<CoreSpiMasterReceiveData1BF>((Reg32)Registers[(int)RegisterNames.CoreSpiMasterReceiveData1]);
+            TransmitData = new Reg32T<CoreSpiMasterTransmitDataBF>((Reg32)Registers[(int)RegisterNames.CoreSpiMasterTransmitData]);
+            TransmitData1 = new Reg32T<CoreSpiMasterTransmitData1BF>((Reg32)Registers[(int)RegisterNames.CoreSpiMasterTransmitData1]);
+            ControlStatus = new Reg32T<CoreSpiMasterControlStatusBF>((Reg32)Registers[(int)RegisterNames.CoreSpiMasterControlStatus]);
+            ClockDivider = new Reg32T<CoreSpiMasterClockDividerBF>((Reg32)Registers[(int)RegisterNames.CoreSpiMasterClockDivider]);
+            SlaveSelect = new Reg32T<CoreSpiMasterSlaveSelectBF>((Reg32)Registers[(int)RegisterNames.CoreSpiMasterSlaveSelect]);
         }
 
 

@@ -134,9 +134,9 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.CoreSpiMaster
         /// Applies the same reversal to outgoing and incoming bytes, so it must wrap both the
         /// transmit write and the receive read.
         /// </summary>
-        private byte Ordered(byte a)
+        private byte Ordered(byte value)
         {
-            return  mBitSwap ? a.ReverseBits() : a;
+            return  mBitSwap ? value.ReverseBits() : value;
         }
 
         protected void WaitForStatusBit(CoreSpiMasterControlStatusBF bit, bool state)
@@ -305,8 +305,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.CoreSpiMaster
                 mTimer.Restart();
                 while (mGoBusyBF.Read() == 1)
                 {
-                    var deselectTime = mTimer.Elapsed;
-                    if (deselectTime.TotalSeconds >= TransmitShiftRegEmptyTimeout) { break; }
+                    if (mTimer.Elapsed.TotalSeconds >= TransmitShiftRegEmptyTimeout) { break; }
                 }
                 mTimer.Stop();
             }
@@ -483,7 +482,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.CoreSpiMaster
 
         public byte[] ReceiveBlock(int count)
         {
-            return ReceiveBlock(count, (byte) 0);
+            return ReceiveBlock(count, 0);
         }
 
         public void ReceiveBlock(byte[] data)

@@ -213,7 +213,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Max1031
 
                 // Each code step is 2.5/1024 volts, so code 512 gives 1.25 V and the maximum 1023
                 // gives about 2.4976 V.
-                double data = (((DataMSB << 6) + (DataLSB >> 2)) * ((double)2.5 / 1024));
+                double data = (((DataMSB << 6) + (DataLSB >> 2)) * (2.5 / 1024));
 
                 if (mLogger.IsLoggingEnabledFor(LogLevel.Debug) == true)
                 {
@@ -277,7 +277,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Max1031
                 else
                 {
                     double temperature;
-                    ReadVoltageInternal(0, true, out temperature);
+                    ReadVoltageInternal((short)ArgumentPinChoices.SingleEnded0, true, out temperature);
                     voltages[i] = temperature;
                 }
             }

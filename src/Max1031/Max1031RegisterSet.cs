@@ -97,13 +97,12 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Max1031
             // supplies.
             registerManager.AddGroup(groupName, Registers);
 
-            // The fixed indices here follow the RegisterNames values.
-            Conversion = new Reg32T<ConversionBF>((Reg32)Registers[0]);
-            Setup = new Reg32T<SetupBF>((Reg32)Registers[1]);
-            Averaging = new Reg32T<AveragingBF>((Reg32)Registers[2]);
-            Reset = new Reg32T<ResetBF>((Reg32)Registers[3]);
-            UnipolarMode = (Reg32)Registers[4];
-            BipolarMode = (Reg32)Registers[5];
+            Conversion = new Reg32T<ConversionBF>((Reg32)Registers[(int)RegisterNames.Conversion]);
+            Setup = new Reg32T<SetupBF>((Reg32)Registers[(int)RegisterNames.Setup]);
+            Averaging = new Reg32T<AveragingBF>((Reg32)Registers[(int)RegisterNames.Averaging]);
+            Reset = new Reg32T<ResetBF>((Reg32)Registers[(int)RegisterNames.Reset]);
+            UnipolarMode = (Reg32)Registers[(int)RegisterNames.UnipolarMode];
+            BipolarMode = (Reg32)Registers[(int)RegisterNames.BipolarMode];
         }
 
         /// <summary>

@@ -168,7 +168,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.ABus
         /// reenter it, as ReadABusNode does when it calls the property setters and StartCapture
         /// while already holding it.
         /// </summary>
-        private readonly object mAbusTransanctionLock = new object();
+        private readonly object mAbusTransactionLock = new object();
 
         /// <summary>
         /// The public ranges are one-based, but the registers hold the value minus one: averages
@@ -324,12 +324,11 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.ABus
                                       out int maxSamples,
                                       out int maxAverages)
         {
-            // 200 MHz is the sample clock, so a divisor of 800 gives a 4 µs sample period. The
-            // divisor limits match MINIMUM_SAMPLE_PERIOD and MAXIMUM_SAMPLE_PERIOD.
+            // 200 MHz is the sample clock, so a divisor of 800 gives a 4 µs sample period.
             clockRate = 200E6;
-            minClockDivisor = 800;
-            maxClockDivisor = 65535;
-            maxSamples = 2048;
+            minClockDivisor = (int)MINIMUM_SAMPLE_PERIOD;
+            maxClockDivisor = (int)MAXIMUM_SAMPLE_PERIOD;
+            maxSamples = MAX_NUM_SAMPLES;
             // The reported maximum is 32768, which is half of the 65536 that the Averages setter
             // accepts.
             maxAverages = 65536 / 2;
@@ -493,7 +492,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.ABus
             // Pending property edits are written into the register images before the semaphore is
             // taken. Otherwise the capture would run with the previous settings and the previous
             // timeout.
-            lock (mAbusTransanctionLock)
+            lock (mAbusTransactionLock)
             {
                 if (AnyPropertyChangePending)
                 {
@@ -601,7 +600,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.ABus
         /// <returns></returns>
         protected virtual double ReadABusNode(ushort averages, out string units)
         {
-            lock (mAbusTransanctionLock)
+            lock (mAbusTransactionLock)
             {
                 // A single-sample read always uses the minimum period, whatever was configured
                 // before.
@@ -618,7 +617,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.ABus
         protected virtual double[] ReadABusNode(ushort adcSamplePeriod, ushort averages, ushort samples,
                 out double min, out double max, out string units)
         {
-            lock (mAbusTransanctionLock)
+            lock (mAbusTransactionLock)
             {
                 ADCSamplePeriod = adcSamplePeriod;
                 Averages = averages;
@@ -817,7 +816,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.ABus
 
         public override void UpdateRegValues(bool ForceApply)
         {
-            lock (mAbusTransanctionLock)
+            lock (mAbusTransactionLock)
             {
                 if(ForceApply)
                 {
@@ -963,7 +962,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.ABus
 
         public override void ApplyRegValuesToHw(bool ForceApply)
         {
-            lock (mAbusTransanctionLock)
+            lock (mAbusTransactionLock)
             {
                 // With no slug node table there is no node to scale against, so a requested
                 // capture is dropped with an exception. An apply without a capture just returns.
@@ -1091,8 +1090,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.ABus
             {
                 // Callbacks get their own copy, so they cannot alter the array that the readers
                 // return.
-                double[] data = CreateCopyOfDataArray();
-                mMultipleSamplesCompleteDelegate(data, mLastMultiSampleResultMin, mLastMultiSampleResultMax, nodeInfo.Units);
+                mMultipleSamplesCompleteDelegate(CreateCopyOfDataArray(), mLastMultiSampleResultMin, mLastMultiSampleResultMax, nodeInfo.Units);
             }
 
             // The single-sample result and callback are updated only for one-sample captures, so
@@ -1444,8 +1442,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.ABus
         /// <returns></returns>
         public virtual double[] Measure(string nodeName, int clockDivisor, int averages, int ignore, int points)
         {
-            var nodeInfo = FindNode(nodeName);
-            SelectNode(nodeInfo);
+            SelectNode(FindNode(nodeName));
             double min;
             double max;
             string units;

@@ -13,6 +13,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
 	using System.Threading;
 	using Keysight.ModularInstruments.Common.IO;
 	using Keysight.ModularInstruments.Core.Board;
+    using Keysight.ModularInstruments.Core.Breckenridge.Registers;
     using Keysight.ModularInstruments.Core.Breckenridge.Utility;
 	using Keysight.ModularInstruments.Core.Fpga;
 	using Keysight.ModularInstruments.Core.Flash;
@@ -258,8 +259,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
 		/// <see cref="ICoreModule.SetValue"/>
 		public override void SetValue(string key, string value)
 		{
-            string upperKey = key.ToUpper();
-			switch (upperKey)
+			switch (key.ToUpper())
 			{
 				case "WRITELOOP":
 					#region Write loop
@@ -354,7 +354,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
 
                                 if (dataSwapping != DataSwapping.Nothing)
 				                {
-				                    Keysight.ModularInstruments.Core.Fpga.AbstractFpgaBitFile.DataSwap(data, 0, dataSwapping);
+				                    AbstractFpgaBitFile.DataSwap(data, 0, dataSwapping);
 				                }
 
 				                // No file is created when the read returns no data.
@@ -568,7 +568,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
 
                         // SlotType sits at index 0x15; older register maps are shorter and skip
                         // the read, falling back to C01.
-                        if (CommonReg.RegArrayCommon.Length > 0x15) // 0x15 == CommonReg.SlotType
+                        if (CommonReg.RegArrayCommon.Length > (int)eCommonReg.SlotType)
                         {
                             try
                             {
@@ -941,7 +941,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
 
 		public override FpgaUpdateStatusEnum WaitForProgramComplete(int boardIndex, int fpgaIndex, int timeoutMilliseconds, out string status, out int progress)
 		{
-			bool wait;
+			bool isComplete;
 			// In simulation the timeout is slept in full and progress grows by timeout/10 per call
 			// with a floor of 1; for example a 500 ms wait adds 50.
 			if (IsSimulated)
@@ -952,14 +952,14 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
 					mFpgaUpdateProgress += Math.Max(1, timeoutMilliseconds / 10);
 				}
 
-				wait = (mFpgaUpdateProgress >= 100);
+				isComplete = (mFpgaUpdateProgress >= 100);
 			}
 			else
 			{
-				wait = mFpgaUpdateComplete.WaitOne(timeoutMilliseconds);
+				isComplete = mFpgaUpdateComplete.WaitOne(timeoutMilliseconds);
 			}
 
-			if (wait)
+			if (isComplete)
 			{
 				// Registers are re-read after programming because the new FPGA image may hold
 				// different values than the cached ones.
@@ -1044,11 +1044,10 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
 	    
         public void StartTimer(double secs)
         {
-            Reg32 timerReg = CommonReg.GetRegCommon(eCommonReg.Timer1);
-            this.StartTimer(timerReg, secs);
+            this.StartTimer(CommonReg.GetRegCommon(eCommonReg.Timer1), secs);
         }
 
-        public void StartTimer(Keysight.ModularInstruments.Core.Register.Reg32 timerReg, double secs)
+        public void StartTimer(Reg32 timerReg, double secs)
 		{
 			mTimerLimits.CheckValidity(secs, "Timer Delay", ErrorLog);
 			// Converts seconds to ticks of 100 ns, rounded to nearest: 1.5 s gives 15,000,000 and
@@ -1528,9 +1527,9 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
         /// </summary>
         protected override int GeographicAddress
         {
-            // The geographic address is the low 5 bits of the register at offset 0x430, giving
+            // The geographic address is the low 5 bits of the version slot register, giving
             // values 0 to 31.
-            get { return RegDriver.RegRead(0x430) & 0x1f; }
+            get { return RegDriver.RegRead(CommonRegisterSet.VERSION_SLOT) & 0x1f; }
         }
         #endregion
 
@@ -1567,7 +1566,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
 				);
 			}
 			
-			return base.About(false).Replace(string.Format("n/a ({0})", GetBoardTypeVersion(0)), string.Format("FPGA: {0}", GetFpgaVersion(0)));
+			return base.About(false).Replace(string.Format("n/a ({0})", GetBoardTypeVersion((int)CoreBoardIndex.Carrier)), string.Format("FPGA: {0}", GetFpgaVersion((int)CoreBoardIndex.Carrier)));
 		}
 		#endregion
 
@@ -1753,8 +1752,8 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
 		protected override INonvolatileFileSystem CreatePlugInFlashFileSystem(int pluginIndex, AbstractFlash flash)
         {
             // Uses the last flash block: block counts 64 and 8 give block 71.
-            var size = flash.Block1Count + flash.Block2Count - 1;
-            var nonvolatileFileInfo = CreatePlugInFlashFileInfo(pluginIndex, (ushort) size);
+            var lastBlock = flash.Block1Count + flash.Block2Count - 1;
+            var nonvolatileFileInfo = CreatePlugInFlashFileInfo(pluginIndex, (ushort) lastBlock);
 
             return new FlashFileSystem(flash, nonvolatileFileInfo);
         }
@@ -1791,11 +1790,11 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
         protected AbstractBoard CreateBoardPlugIn(IBitField plugInJtagEnable, IBitField flashError, Reg32T<CommonPluginFlashCmdBF> flashCmdReg,
           Reg32 flashLockReg, string minimumFpgaVersion, BoardVersionFormats boardVersionFormat)
         {
-            var buzy = CommonReg.Command.Field(CommonCommandBF.RefreshShadowRegisters);
-            var busy = CommonReg.Status.Field(CommonStatusBF.ShadowRegistersBusy);
+            var refreshShadowCommand = CommonReg.Command.Field(CommonCommandBF.RefreshShadowRegisters);
+            var refreshShadowBusy = CommonReg.Status.Field(CommonStatusBF.ShadowRegistersBusy);
 
             return CreateBoardPlugIn(plugInJtagEnable, flashError, CommonReg.Status.Field(CommonStatusBF.FlashBusy), flashCmdReg, flashLockReg, CommonReg.SlugFlashBuf,
-                            buzy, busy,
+                            refreshShadowCommand, refreshShadowBusy,
                             minimumFpgaVersion, CommonReg.SlugFpgaVersion, boardVersionFormat, 0, 1);
         }
 
@@ -1822,11 +1821,11 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
         protected AbstractBoard CreateBoardPlugIn(IBitField flashError, IBitField flashBusy, Reg32T<CommonPluginFlashCmdBF> flashCmdReg,
             Reg32 flashLockReg, Buffer32 flashBuffer, IBitField refreshRegCommand, IBitField refreshRegBusy, string minimumFpgaVersion, Reg32T<CommonPluginFpgaVerBF> versionSlot)
         {
-            var buzy = new[] { refreshRegCommand };
-            var busy = new[] { refreshRegBusy };
+            var refreshRegCommands = new[] { refreshRegCommand };
+            var refreshRegBusys = new[] { refreshRegBusy };
 
             return CreateBoardPlugIn(flashError, flashBusy, flashCmdReg, flashLockReg, flashBuffer,
-                            buzy, busy,
+                            refreshRegCommands, refreshRegBusys,
                             minimumFpgaVersion, versionSlot);
         }
 		#endregion
@@ -2134,30 +2133,30 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
 			// on with outdated firmware.
 			try
 			{
-				string fpgaMinimum;
+				string compatibleVersions;
 				string fpgaVersion;
 				string minimum;
 				if (PlugInPresent)
 				{
-					minimum = GetMinimumFpgaVersion(1);
-					fpgaVersion = GetFpgaVersion(1);
+					minimum = GetMinimumFpgaVersion((int)CoreBoardIndex.Plugin1);
+					fpgaVersion = GetFpgaVersion((int)CoreBoardIndex.Plugin1);
 					if (Support.CompareFpgaVersion(fpgaVersion, minimum) < 0)
 					{
 						ErrorLog.AddError(new FirmwareUpdateRequiredException(
 							string.Format("{0} plugin board FPGA version {1} does not meet minimum requirement of version {2}.", ModelNumber, fpgaVersion, minimum)));
 					}
 
-					fpgaMinimum = CompatibleFpgaVersions(1);
-					fpgaVersion = GetFpgaVersion(1);
-                    if (!Support.IsCompatibleVersion(fpgaVersion, fpgaMinimum))
+					compatibleVersions = CompatibleFpgaVersions((int)CoreBoardIndex.Plugin1);
+					fpgaVersion = GetFpgaVersion((int)CoreBoardIndex.Plugin1);
+                    if (!Support.IsCompatibleVersion(fpgaVersion, compatibleVersions))
                     {
 						ErrorLog.AddError(new SoftwareVersionIncompatibilityException(
-							string.Format("{0} plugin FPGA version {1} is incompatible with supported versions ({2}).", ModelNumber, fpgaVersion, fpgaMinimum)));
+							string.Format("{0} plugin FPGA version {1} is incompatible with supported versions ({2}).", ModelNumber, fpgaVersion, compatibleVersions)));
 					}
 				}
 
-				minimum = GetMinimumFpgaVersion(0);
-				fpgaVersion = GetFpgaVersion(0);
+				minimum = GetMinimumFpgaVersion((int)CoreBoardIndex.Carrier);
+				fpgaVersion = GetFpgaVersion((int)CoreBoardIndex.Carrier);
 
 				if (Support.CompareFpgaVersion(fpgaVersion, minimum) < 0)
 				{
@@ -2165,12 +2164,12 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
 						string.Format("{0} carrier board FPGA version {1} does not meet minimum requirement of version {2}.", ModelNumber, fpgaVersion, minimum)));
 				}
 
-				fpgaVersion = GetFpgaVersion(0);
-				fpgaMinimum = CompatibleFpgaVersions(0);
-                if (!Support.IsCompatibleVersion(fpgaVersion, fpgaMinimum))
+				fpgaVersion = GetFpgaVersion((int)CoreBoardIndex.Carrier);
+				compatibleVersions = CompatibleFpgaVersions((int)CoreBoardIndex.Carrier);
+                if (!Support.IsCompatibleVersion(fpgaVersion, compatibleVersions))
                 {
 					ErrorLog.AddError(new SoftwareVersionIncompatibilityException(
-						string.Format("{0} carrier FPGA version {1} is incompatible with supported versions ({2}).", ModelNumber, fpgaVersion, fpgaMinimum)));
+						string.Format("{0} carrier FPGA version {1} is incompatible with supported versions ({2}).", ModelNumber, fpgaVersion, compatibleVersions)));
 				}
 				var reg = CommonReg.GetRegCommon(eCommonReg.CarrierStatus);
 				if (reg != null)

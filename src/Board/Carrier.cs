@@ -217,7 +217,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Board
                                                    NonvolatileFileType.Stream,
                                                    (int)FlashBlocks.CarrierBoardInfoBlock, 
                                                    fileOffset,              
-                                                   64u,                                 // fileSizeInBlock
+                                                   carrierBoardInfoSize,
                                                    (int)FlashBlocks.ExtendedAddress,
                                                    "BoardVersion",
                                                    true);

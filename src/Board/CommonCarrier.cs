@@ -73,7 +73,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Board
         {
             // Creates a new flash interface and the fileSystem that uses it.
             CommonReg common = module.CommonReg;
-            Reg32 version = common.GetRegCommon(eCommonReg.HardwareVersion) as Reg32;
+            Reg32 version = common.GetRegCommon(eCommonReg.HardwareVersion);
             // Flash geometry is 16 MiB in 128 KiB blocks, so 16 * 1024 / 128 = 128 blocks.
             NumonyxFlash flash = new NumonyxFlash(16 * 1024 * 1024, 128 * 1024, 127, 32768, 4, flashError,
                 false, common.GetRegCommon(eCommonReg.FlashControl).Field(3), common.GetRegCommon(eCommonReg.FlashBlockSelect).Field(0),
@@ -120,32 +120,32 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Board
 
             // The board info files in block 0x80 follow one another, each starting where the
             // previous one ends.
-            NonvolatileFileInfo tmp = new NonvolatileFileInfo((byte)FlashNvFileIndex.CarrierHardwareVersion, NonvolatileFileType.Generic, 0x80, 0, 0x40, "BoardVersion", true);
+            NonvolatileFileInfo tmp = new NonvolatileFileInfo((byte)FlashNvFileIndex.CarrierHardwareVersion, NonvolatileFileType.Generic, (ushort)FlashBlocks.BlockNumBoardInfoCarrier, 0, 0x40, "BoardVersion", true);
             fileInfo.Add(tmp);
 
             // SerialNumber is 0x40 - 4 = 60 bytes, so Notes starts at 0x40 + 60 = 124.
-            tmp = new NonvolatileFileInfo((byte)FlashNvFileIndex.CarrierSerialNumber, NonvolatileFileType.Generic, 0x80, 0x40, (ushort)(0x40 - 4), "SerialNumber", true);
+            tmp = new NonvolatileFileInfo((byte)FlashNvFileIndex.CarrierSerialNumber, NonvolatileFileType.Generic, (ushort)FlashBlocks.BlockNumBoardInfoCarrier, 0x40, (ushort)(0x40 - 4), "SerialNumber", true);
             fileInfo.Add(tmp);
 
             // Notes starts at 124 and runs 8192 bytes to offset 8316.
-            tmp = new NonvolatileFileInfo((byte)FlashNvFileIndex.CarrierNotes, NonvolatileFileType.Generic, 0x80, 0x40 + 0x40 - 4, 8192, "Notes", true);
+            tmp = new NonvolatileFileInfo((byte)FlashNvFileIndex.CarrierNotes, NonvolatileFileType.Generic, (ushort)FlashBlocks.BlockNumBoardInfoCarrier, 0x40 + 0x40 - 4, 8192, "Notes", true);
             fileInfo.Add(tmp);
 
             // Kept in the table after Notes, at offset 8316, even though it is marked false.
-            tmp = new NonvolatileFileInfo((byte)FlashNvFileIndex.CarrierModuleSerialNumber, NonvolatileFileType.Generic, 0x80, 0x40 + 0x40 - 4 + 8192, 0x40, "ObsoleteModuleSerialNumber", false);
+            tmp = new NonvolatileFileInfo((byte)FlashNvFileIndex.CarrierModuleSerialNumber, NonvolatileFileType.Generic, (ushort)FlashBlocks.BlockNumBoardInfoCarrier, 0x40 + 0x40 - 4 + 8192, 0x40, "ObsoleteModuleSerialNumber", false);
             fileInfo.Add(tmp);
 
             // Starts at 8384, which leaves a gap of 4 bytes after ObsoleteModuleSerialNumber ends
             // at 8316 + 0x40 = 8380.
-            tmp = new NonvolatileFileInfo((byte)FlashNvFileIndex.CarrierUsageInfo, NonvolatileFileType.Generic, 0x80, 8384, 0x40, "MaximumTemperature", false);
+            tmp = new NonvolatileFileInfo((byte)FlashNvFileIndex.CarrierUsageInfo, NonvolatileFileType.Generic, (ushort)FlashBlocks.BlockNumBoardInfoCarrier, 8384, 0x40, "MaximumTemperature", false);
             fileInfo.Add(tmp);
 
             // Counters sits at 0x6000 and User at 0x7000, each 0x1000 bytes, so they must not
             // overlap the generic files above.
-            tmp = new NonvolatileFileInfo((byte)FlashNvFileIndex.CarrierCounters, NonvolatileFileType.Linear, 0x80, 0x6000, 0x1000, "Counters", true);
+            tmp = new NonvolatileFileInfo((byte)FlashNvFileIndex.CarrierCounters, NonvolatileFileType.Linear, (ushort)FlashBlocks.BlockNumBoardInfoCarrier, 0x6000, 0x1000, "Counters", true);
             fileInfo.Add(tmp);
 
-            tmp = new NonvolatileFileInfo((byte)FlashNvFileIndex.CarrierUser, NonvolatileFileType.Generic, 0x80, 0x7000, 0x1000, "User", true);
+            tmp = new NonvolatileFileInfo((byte)FlashNvFileIndex.CarrierUser, NonvolatileFileType.Generic, (ushort)FlashBlocks.BlockNumBoardInfoCarrier, 0x7000, 0x1000, "User", true);
             fileInfo.Add(tmp);
 
             // In Apogee mode there is no LicenseStore, and SecureSettings moves into block 0x81,
@@ -200,7 +200,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Board
             int totalTimeMillisec = powerOffTimeMillisec + delayAfterPowerOnMillisec;
 
             // Increment value and delay time
-            int delayIndex = Math.Max(1, totalTimeMillisec / 6);
+            int stepDelayMillisec = Math.Max(1, totalTimeMillisec / 6);
             // Progress is reported in milliseconds against totalTimeMillisec. For example, with
             // 600 off and 300 on, the step is 150 ms: the off loop reports 0 to 450, and the on
             // loop reports 600 to 750.
@@ -211,14 +211,14 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Board
             {
                 // The do-while always sleeps at least one step, even when powerOffTimeMillisec is
                 // 0 or negative.
-                Thread.Sleep(delayIndex);
+                Thread.Sleep(stepDelayMillisec);
 
                 if (bitFileWriteProgressFunc != null)
                 {
                     bitFileWriteProgressFunc("Turning Off Slug.", progress, totalTimeMillisec);
                 }
 
-                progress += delayIndex;
+                progress += stepDelayMillisec;
             } while (progress < powerOffTimeMillisec);
 
             // Turn the power back on
@@ -230,14 +230,14 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Board
             // Wait for the module to turn back on then callback with 100%
             do
             {
-                Thread.Sleep(delayIndex);
+                Thread.Sleep(stepDelayMillisec);
 
                 if (bitFileWriteProgressFunc != null)
                 {
                     bitFileWriteProgressFunc("Turning On Slug.", progress, totalTimeMillisec);
                 }
 
-                progress += delayIndex;
+                progress += stepDelayMillisec;
             } while (progress < totalTimeMillisec);
 
             if (bitFileWriteProgressFunc != null)

@@ -399,8 +399,8 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.InternalTest
                     IsAddingTestRecord = true;
                     // The record name includes the priority, for example "ErrorLogError", so
                     // errors of different levels stay apart.
-                    string description = "ErrorLog" + errorLogItemAddedArgs.Item.Priority.ToString();
-                    AddTestRecord(description, 0, -2147205102, errorLogItemAddedArgs.Item.Message, false);
+                    string testName = "ErrorLog" + errorLogItemAddedArgs.Item.Priority.ToString();
+                    AddTestRecord(testName, 0, -2147205102, errorLogItemAddedArgs.Item.Message, false);
                 }
                 finally
                 {

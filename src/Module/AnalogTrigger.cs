@@ -178,11 +178,11 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
         public override void UpdateRegValues(bool ForceApply)
         {
 
-            // Casting -1 sets every flag bit, which forces every property to be re-encoded, not
+            // PropAll sets every flag bit, which forces every property to be re-encoded, not
             // only the changed ones.
             if (ForceApply)
             {
-                SetPropertyChangePending(unchecked((TriggerPropertyChanged)(-1)));
+                SetPropertyChangePending(TriggerPropertyChanged.PropAll);
             }
 
             // These flags must be read before the base call at the end, because the base class
@@ -191,8 +191,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
             {
                 // The scale is (1 << 11) / 5 = 409.6 counts per volt. For example, 0.5 V gives
                 // floor(5.5 * 409.6 + 0.5) = 2253, -3.5 V gives 614, and 3.5 V gives 3482.
-                int thresholdBitFieldValue = (int)Math.Floor((mThreshold + 5) * ((1 << 11) / 5.0) + 0.5);
-                mBitFieldTrigThreshold.Value = thresholdBitFieldValue;
+                mBitFieldTrigThreshold.Value = (int)Math.Floor((mThreshold + 5) * ((1 << 11) / 5.0) + 0.5);
             }
 
             if (PropertyChangePending(TriggerPropertyChanged.InputTermination))

@@ -116,8 +116,8 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
         {
             if (ForceApply)
             {
-                // Casting -1 sets every flag bit, so every field below is recomputed.
-                SetPropertyChangePending(unchecked((TriggerPropertyChanged)(-1)));
+                // PropAll sets every flag bit, so every field below is recomputed.
+                SetPropertyChangePending(TriggerPropertyChanged.PropAll);
             }
 
             if (AnyPropertyChangePending)
@@ -190,7 +190,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
 
             // Clearing all flags here is why derived classes must read their own flags before they
             // call this method.
-            ClearPropertyChangePending(unchecked((TriggerPropertyChanged)(-1)));
+            ClearPropertyChangePending(TriggerPropertyChanged.PropAll);
         }
         #endregion
 

@@ -16,7 +16,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
 	{
 		protected ICoreTrigger mHardwareTrigger = null; //internal storage for the real hardware resource required to run.
 
-		private readonly ICoreTrigger[] mBackplaneTriggerResouces; // the PXI trigger resources available on a carrier.
+		private readonly ICoreTrigger[] mBackplaneTriggerResources; // the PXI trigger resources available on a carrier.
 		private readonly PxiTrigger mPxiTriggerID; // associated PXI backplane trigger line
 		private readonly IErrorLog mErrorLog; // needed to throw exceptions
 		private readonly string mName; //this resource's name.
@@ -39,7 +39,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
 		public PxiBackplaneTrigger(PxiTrigger triggerID, ICoreTrigger[] resources, IErrorLog errorLog)
 		{
 			mPxiTriggerID = triggerID;
-			mBackplaneTriggerResouces = resources;
+			mBackplaneTriggerResources = resources;
 			mErrorLog = errorLog;
 			mName = Keysight.ModularInstruments.Utility.Description.GetAttribute(triggerID);
 		}
@@ -128,7 +128,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
 		private ICoreTrigger FindAvailableTrigger()
 		{
 			// loop over each of the backplane trigger resources looking for one that isn't currently bound.
-			foreach (ICoreTrigger trig in mBackplaneTriggerResouces)
+			foreach (ICoreTrigger trig in mBackplaneTriggerResources)
 			{
 				var pxiTrig = trig as PxiTriggerResource;
 				if (pxiTrig != null && pxiTrig.PxiBackplaneBinding == null)
@@ -357,7 +357,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module
 		{
 			get
 			{
-				var durations = mBackplaneTriggerResouces[0].DurationLimits;
+				var durations = mBackplaneTriggerResources[0].DurationLimits;
 				return new double[] { durations[0], durations[1] };
 			}
 		}

@@ -508,11 +508,11 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Registers {
                 // The result holds every register whose eCommonReg value is below PwrCntrl. This
                 // depends on the enum order, so adding a register before PwrCntrl in the enum
                 // changes this array.
-                IRegister[] additionRegs = new IRegister[(int)eCommonReg.PwrCntrl];
+                IRegister[] commonRegisters = new IRegister[(int)eCommonReg.PwrCntrl];
 
-                Array.Copy(Registers, additionRegs, (int)eCommonReg.PwrCntrl);
+                Array.Copy(Registers, commonRegisters, (int)eCommonReg.PwrCntrl);
 
-                return additionRegs;
+                return commonRegisters;
             }
         }
 

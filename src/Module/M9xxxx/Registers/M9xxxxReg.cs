@@ -18,7 +18,7 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module.M9xxxx.Registers
             CreateBuffers();
             // The common set must exist and hold its initial values before the accessors are
             // initialized, because the accessors and the typed wrappers below read its registers.
-            CommonRegisters = new CommonRegisterSet((IRegManager)this, module, "Common", 0, CommonRegisterSet.CustomizeForBreckenridgeCarrier);
+            CommonRegisters = new CommonRegisterSet(this, module, "Common", 0, CommonRegisterSet.CustomizeForBreckenridgeCarrier);
             CommonRegisters.SetInitialValues();
             RegArrayCommon = CommonRegisters.Registers;
             InitializeRegisterAccessors();
@@ -36,10 +36,10 @@ namespace Keysight.ModularInstruments.Core.Breckenridge.Module.M9xxxx.Registers
 
             // Plugin and carrier sets are built after the common wrappers; the plugin FPGA version
             // wrapper at the end depends on RegArrayPlugIn being assigned here.
-            PluginRegisters = new CommonPluginRegisterSet((IRegManager)this, module, "Plugin", 0);
+            PluginRegisters = new CommonPluginRegisterSet(this, module, "Plugin", 0);
             PluginRegisters.SetInitialValues();
             RegArrayPlugIn = PluginRegisters.Registers;
-            PluginCarrierRegisters = new CommonPluginCarrierRegisterSet((IRegManager)this, module, "Carrier", 0);
+            PluginCarrierRegisters = new CommonPluginCarrierRegisterSet(this, module, "Carrier", 0);
             PluginCarrierRegisters.SetInitialValues();
             RegArrayCarrier = PluginCarrierRegisters.Registers;
 

@@ -13,7 +13,7 @@ namespace Keysight.ModularInstruments.Core.Module
 {
     public partial class HardwareSimulation
     {
-        private const int ABusCommand = 0x000, ABusControl = 0x01C, ABusStatus = 0x450, ABusEventEnable = 0x468, ABusBuffer = 0x2000;
+        private const int ABusCommand = 0x000, ABusControl = 0x01C, ABusStatus = 0x450, ABusBuffer = 0x2000;
         private const int ABusCaptureBit = 0x1, ABusBusyBit = 0x1, ABusCompleteEvent = 0x2;
 
         private readonly Dictionary<int, int[]> mABusSamples = new Dictionary<int, int[]>();
@@ -54,7 +54,7 @@ namespace Keysight.ModularInstruments.Core.Module
                 mSession[ABusBuffer + 4 * i] = i < words.Length ? words[i] : 0;
             }
             mSession[ABusStatus] &= ~ABusBusyBit;
-            if ((mSession[ABusEventEnable] & ABusCompleteEvent) != 0)
+            if ((mSession[EventEnable] & ABusCompleteEvent) != 0)
             {
                 RaiseEvent(ABusCompleteEvent);
             }

@@ -1,5 +1,5 @@
 // Stand-in for the module hardware (a device, not rebuilt): the framework's HardwareSimulation
-// reacts to driver writes into a MockSession's BAR0 where a job needs the hardware to answer.
+// reacts to driver writes into a MockSession's BAR0 where the driver needs the hardware to answer.
 // Here: the event registers of src's CommonRegisterSet. A write to an enable register sets mask
 // bits, a write to its driver-clear register clears them, and a write to a clear register clears
 // raised event bits (for the events at 0x464..0x474 and the errors at 0x47C..0x48C); RaiseEvent

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Breckenridge.Tests
 {
-    /// <summary>J12 and the module's Temperature: a driver's ABusBase subclass handed to a module as its ABus.</summary>
+    /// <summary>The ABus and the module's Temperature: a driver's ABusBase subclass handed to a module as its ABus.</summary>
     public class ABusTests
     {
         internal enum Node

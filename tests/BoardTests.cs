@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Breckenridge.Tests
 {
-    /// <summary>J10: carrier boards built on a module, their file systems and plug-in power cycling.</summary>
+    /// <summary>Carrier boards built on a module, their file systems and plug-in power cycling.</summary>
     public class BoardTests
     {
         /// <summary>A module whose register manager also builds the common carrier registers (0x000..0x028).</summary>

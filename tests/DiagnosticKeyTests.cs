@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Breckenridge.Tests
 {
-    /// <summary>J3 and J4: the module's diagnostic keys, on a module opened as the host opens it.</summary>
+    /// <summary>The module's diagnostic keys, on a module opened as the host opens it.</summary>
     public class DiagnosticKeyTests
     {
         private const int Reserved41 = 0x448;

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Breckenridge.Tests
 {
-    /// <summary>J5 (the module's events and timers) and J11 (CommonCoreEvents on its common registers).</summary>
+    /// <summary>The module's events and timers, and CommonCoreEvents on its common registers.</summary>
     public class EventTests
     {
         private const int EventStatus = 0x464, EventEnable = 0x468;

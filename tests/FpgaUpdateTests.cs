@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Breckenridge.Tests
 {
-    /// <summary>J7 and the power-on test of J8: the carrier FPGA's versions and update.</summary>
+    /// <summary>The carrier FPGA's versions and update, and the power-on test's checks of them.</summary>
     public class FpgaUpdateTests : IClassFixture<FpgaUpdateTests.Hardware>
     {
         private const int FlashImage = 0x3E0, FactoryImage = unchecked((int)0x80000000);

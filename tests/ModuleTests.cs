@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Breckenridge.Tests
 {
-    /// <summary>J1, J2, J6: the module opened, initialized, applied and asked who it is, as its host does.</summary>
+    /// <summary>The module opened, initialized, applied and asked who it is, as its host does.</summary>
     public class ModuleTests
     {
         private const int Status = 0x450, LedControl = 0x004, TriggerRouting = 0x10;
@@ -50,7 +50,7 @@ namespace Breckenridge.Tests
         }
 
         [Fact]
-        public void J1_InitializeLogsTheCorruptCarrierAndSetsUpTheModule()
+        public void InitializeLogsTheCorruptCarrierAndSetsUpTheModule()
         {
             var session = TestModule.Session();
             using (var module = TestModule.Create(session))
@@ -71,7 +71,7 @@ namespace Breckenridge.Tests
         [InlineData("M9308A", "M9311B", "M9308A", BoardID_PlugIn.s2v2)]
         [InlineData(null, "M9311B", "M9311B", BoardID_PlugIn.UnknownBoards)]
         [InlineData(null, null, "M9xxxx", BoardID_PlugIn.UnknownBoards)]
-        public void J1_DeviceIdComesFromFile9ThenTheBackupOption(string file9, string backup, string model, BoardID_PlugIn m9308Board)
+        public void DeviceIdComesFromFile9ThenTheBackupOption(string file9, string backup, string model, BoardID_PlugIn m9308Board)
         {
             var session = TestModule.Session();
             if (file9 != null)
@@ -98,7 +98,7 @@ namespace Breckenridge.Tests
         [Theory]
         [InlineData(0x02100305, 1)]
         [InlineData(0x03000305, 0)]
-        public void J1_PowerOnTestFlagsAnOldCarrierFpgaOnTheFirstInitializeOnly(int versionSlot, int errors)
+        public void PowerOnTestFlagsAnOldCarrierFpgaOnTheFirstInitializeOnly(int versionSlot, int errors)
         {
             using (var module = new DerivedModule(TestModule.Session(versionSlot: versionSlot)) { CarrierMinimum = "0.3.0.0" })
             {
@@ -110,7 +110,7 @@ namespace Breckenridge.Tests
         }
 
         [Fact]
-        public void J2_ApplyIsRefusedAndAForcedPushWritesEveryImageInOrder()
+        public void ApplyIsRefusedAndAForcedPushWritesEveryImageInOrder()
         {
             var session = TestModule.Session();
             var module = TestModule.Create(session);
@@ -138,7 +138,7 @@ namespace Breckenridge.Tests
         }
 
         [Fact]
-        public void J2_OnlyDirtyRegistersArePushedAndRefreshReadsBack()
+        public void OnlyDirtyRegistersArePushedAndRefreshReadsBack()
         {
             var session = TestModule.Session();
             using (var module = TestModule.Create(session))
@@ -173,7 +173,7 @@ namespace Breckenridge.Tests
         }
 
         [Fact]
-        public void J2_ResetRearmsOnlySubscribedEvents()
+        public void ResetRearmsOnlySubscribedEvents()
         {
             var session = TestModule.Session();
             using (var module = TestModule.Create(session))
@@ -190,7 +190,7 @@ namespace Breckenridge.Tests
         }
 
         [Fact]
-        public void J6_ModuleReportsItsIdentityAndStatus()
+        public void ModuleReportsItsIdentityAndStatus()
         {
             var session = TestModule.Session();
             session.SetSessionAttribute((int)FeatureNIVisaAttribute.Chassis, 3);
@@ -214,7 +214,7 @@ namespace Breckenridge.Tests
         [InlineData(0x02100F1F, 31, "C02")]
         [InlineData(0x02100909, 9, "C?9?")]
         [InlineData(0x02100001, 1, "C01")]
-        public void J6_BoardTypeFollowsTheCarrierBoardVersion(int versionSlot, int slot, string boardType)
+        public void BoardTypeFollowsTheCarrierBoardVersion(int versionSlot, int slot, string boardType)
         {
             using (var module = new DerivedModule(TestModule.Session(versionSlot: versionSlot)))
             {
@@ -227,7 +227,7 @@ namespace Breckenridge.Tests
         }
 
         [Fact]
-        public void J6_ThermalBitsStopInitializeAndApply()
+        public void ThermalBitsStopInitializeAndApply()
         {
             var session = TestModule.Session();
             session[Status] = DerivedModule.ShutdownBit;

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Breckenridge.Tests
 {
-    /// <summary>J9: the register maps, built on a module as their callers build them.</summary>
+    /// <summary>The register maps, built on a module as their callers build them.</summary>
     public class RegisterMapTests
     {
         private static CommonRegisterSet CommonSet(int bar0Size, CommonRegisterSet.CustomizeDefinitionsDelegate customize, out Keysight.ModularInstruments.Common.IO.MockSession session)

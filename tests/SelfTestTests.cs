@@ -18,7 +18,7 @@ using Xunit;
 
 namespace Breckenridge.Tests
 {
-    /// <summary>J8 (the module's SelfTest through its test manager) and J17 (a driver's CommonModuleTest on a module).</summary>
+    /// <summary>The module's SelfTest through its test manager, and a driver's CommonModuleTest on a module.</summary>
     public class SelfTestTests : IDisposable
     {
         private const int BoardInfo = 0x3F4;

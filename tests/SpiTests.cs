@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Breckenridge.Tests
 {
-    /// <summary>J13, J14, J15: the SPI masters and the MAX1031 driver, built on a module by their caller.</summary>
+    /// <summary>The SPI masters and the MAX1031 driver, built on a module by their caller.</summary>
     public class SpiTests
     {
         /// <summary>A master built on a module's simulated hardware, with a session on chip select 1

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Breckenridge.Tests
 {
-    /// <summary>J16: the triggers a module with triggers builds on its common registers.</summary>
+    /// <summary>The triggers a module with triggers builds on its common registers.</summary>
     public class TriggerTests
     {
         private const double Period = 1e-8;

@@ -132,6 +132,9 @@ namespace Breckenridge.Tests
             var module = Open(out var sim);
             var abus = new TestABus(module, typeof(Node)) { EnablePolling = polling };
             sim.ABusCaptureHangs = true;
+            // The poller's 1.5 s must run out before the 2 s wait; a thread pool busy with other
+            // tests would start the poller late.
+            System.Threading.ThreadPool.SetMinThreads(32, 32);
 
             var ex = Assert.Throws<Keysight.ModularInstruments.Core.Breckenridge.Utility.HardwareTimeoutException>(() => abus.Measure("VRef", 800, 1, 0, 1));
             Assert.StartsWith(message, ex.Message);
